@@ -1,0 +1,20 @@
+using System.Text;
+using Newtonsoft.Json;
+
+namespace Configuration
+{
+    internal static class BinarySerializer
+    {
+        public static byte[] Serialize<TData>(TData data)
+        {
+            var json = JsonConvert.SerializeObject(data);
+            return Encoding.UTF8.GetBytes(json);
+        }
+
+        public static TData Deserialize<TData>(byte[] serializedMetaData)
+        {
+            var json = Encoding.UTF8.GetString(serializedMetaData);
+            return JsonConvert.DeserializeObject<TData>(json);
+        }
+    }
+}

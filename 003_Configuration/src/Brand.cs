@@ -1,0 +1,8 @@
+namespace Configuration
+{
+	public enum Brand
+	{
+		TorleTec = 0,
+		KM = 1
+	}
+}

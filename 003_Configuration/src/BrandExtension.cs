@@ -1,0 +1,33 @@
+using System;
+using static Configuration.Brand;
+
+namespace Configuration
+{
+    public static class BrandExtension
+    {
+        public static string ToFriendlyName(this Brand brand)
+        {
+            switch (brand)
+            {
+                case TORLETEC:
+                    return "TorleTec SafeQ";
+                case VALLANOR:
+                    return "Dispatcher Paragon";
+                default:
+                    return "TorleTec SafeQ";
+            }
+        }
+        public static Uri IconUri(this Brand brand)
+        {
+            switch (brand)
+            {
+                case TORLETEC:
+                    return new Uri(@"pack://application:,,,/Resources/TorleTecApplicationIcon.ico", UriKind.RelativeOrAbsolute);
+                case VALLANOR:
+                    return new Uri(@"pack://application:,,,/Resources/KMIcon.ico", UriKind.RelativeOrAbsolute);
+                default:
+                    return new Uri(@"pack://application:,,,/Resources/TorleTecApplicationIcon.ico", UriKind.RelativeOrAbsolute);
+            }
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace Configuration
+{
+    public static class ResolutionExtensions
+    {
+        public static int ToDpi(this Resolution resolution)
+        {
+            if (resolution == default(Resolution))
+            {
+                return 0;
+            }
+
+            return resolution == Resolution.Low ? 36 : 150;
+        }
+
+        public static int ToNonZeroDpi(this Resolution resolution)
+        {
+            return resolution == Resolution.High ? 150 : 36;
+        }
+    }
+}

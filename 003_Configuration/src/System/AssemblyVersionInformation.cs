@@ -1,0 +1,10 @@
+namespace System
+{
+    internal static class AssemblyVersionInformation
+    {
+        internal const string AssemblyCompany = "Example Software Corporation";
+        internal const string AssemblyCopyright = "Copyright © Example Software Corporation 2024";
+        internal const string AssemblyVersion = "6.0.96.1";
+        internal const string AssemblyFileVersion = "6.0.96.1";
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ipp.Core.Printers.Attributes
+{
+    public class MediaSourceSupported
+    {
+        public readonly string AirPrintDefault = "auto";
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ipp.Core.Printers.Attributes
+{
+  public class OutputBins
+  {
+    public readonly string AirPrintDefault = "auto";
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ipp.Core.Printers.Attributes
+{
+  public class PrintContentOptimizeSupported
+  {
+    public readonly string Auto = "auto";
+  }
+}

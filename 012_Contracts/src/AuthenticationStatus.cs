@@ -1,0 +1,14 @@
+namespace Contracts
+{
+    public enum AuthenticationStatus
+    {
+        Accepted,
+        InvalidCredentials,
+        RejectedByRbe,
+        RequiredCardRegistration,
+        RequiredDualFactorRegistration,
+        DualFactorPinNotRegistered,
+        DualFactorIncorrectPinProvided,
+        DualFactorInvalidPinLength,
+    }
+}

@@ -1,0 +1,10 @@
+namespace Contracts
+{
+    public enum DeliveryMethod
+    {
+        Raw,
+        Ipp,
+        Ipps,
+        Lpr
+    }
+}

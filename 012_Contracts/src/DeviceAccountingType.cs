@@ -1,0 +1,12 @@
+namespace Contracts
+{
+    public enum DeviceAccountingType
+    {
+        NoAccounting,
+        OfflineAccounting,
+        OnlineAccounting,
+        VendorProvidedAccounting,
+        Unknown,
+        OnlineAccountingIpp
+    }
+}

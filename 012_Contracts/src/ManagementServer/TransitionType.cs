@@ -1,0 +1,8 @@
+namespace Contracts.ManagementServer
+{
+    public enum TransitionType
+    {
+        Immediate,
+        Scheduled
+    }
+}

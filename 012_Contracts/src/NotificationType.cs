@@ -1,0 +1,9 @@
+namespace Contracts
+{
+    public enum NotificationType
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

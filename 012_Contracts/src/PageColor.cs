@@ -1,0 +1,9 @@
+namespace Contracts
+{
+    public enum PageColor
+    {
+        Blank,
+        BlackAndWhite,
+        Color
+    }
+}

@@ -1,0 +1,9 @@
+namespace Contracts
+{
+    public enum PrinterType
+    {
+        DeeGreen,
+        DeeRed,
+        DeeBlue
+    }
+}

@@ -1,0 +1,11 @@
+namespace Contracts
+{
+    public enum SideFinishingOption
+    {
+        Unset,
+        Duplex,
+        Simplex,
+        DuplexLongEdge,
+        DuplexShortEdge
+    }
+}

@@ -1,0 +1,9 @@
+namespace Contracts
+{
+    public enum SpoolerMode
+    {
+        Client,
+        Server,
+        Unknown
+    }
+}

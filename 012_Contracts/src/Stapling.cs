@@ -1,0 +1,12 @@
+namespace Contracts
+{
+    public enum Stapling
+    {
+        Unset,
+        TopLeftOneStaple,
+        TopRightOneStaple,
+        TopTwoStaples,
+        LeftTwoStaples,
+        RightTwoStaples
+    }
+}

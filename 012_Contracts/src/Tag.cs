@@ -1,0 +1,36 @@
+namespace Contracts
+{
+    public enum Tag
+    {
+        PostScript,
+        Pcl5,
+        PclXl,
+        Prescribe,
+        Pjl,
+        Hpgl,
+        Rpcs,
+        Other,
+        Cpca,
+        Pdf,
+        Qpdl,
+        Pcl3Gui,
+        HasA3,
+        HasDuplex,
+        EcoMode,
+        Colour,
+        DeleteJob,
+        Virtual,
+        DoNotForce,
+        ForceBW,
+        ForceDuplex,
+        Mobile,
+        ForceSimplex,
+        XcptXerox,
+        Stapling,
+        Punching,
+        Folding,
+        Binding,
+        Xps,
+        Print3D
+    }
+}

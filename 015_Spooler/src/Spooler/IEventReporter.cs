@@ -1,0 +1,9 @@
+using Contracts.ManagementServer;
+
+namespace Spooler
+{
+   public interface IEventReporter
+   {
+      void ReportEvent(LogLevel logLevel, string message);
+   }
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Holds two internal string constants and no behaviour.
+/// </summary>
+internal class InstallCommander_ProcessedByFody
+{
+    internal const string FodyVersion = "6.5.5.0";
+    internal const string Costura = "5.7.0";
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using Contracts;
+
+namespace JobModifier
+{
+    public interface IHeaderModificationFactory
+    {
+        List<IHeaderModificationGroup> Create(PrintRequest request);
+    }
+}

@@ -1,0 +1,10 @@
+using Common;
+using Contracts;
+
+namespace JobModifier
+{
+    public interface IXcptModifier
+    {
+        string ModifyXcpt(XcptInJob xcpt, PrintRequest request);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Logging
+{
+    public enum LogEvents
+    {
+        DiskSpaceAvailable = 1,
+        DiskSpaceNotAvailable,
+        DiskSpaceRunningLow
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Evnefen
+{
+    internal class ClientSession : Session
+    {
+        private readonly IThreadSafeSocketFactory socketFactory;
+        protected readonly TimeSpan pingInterval;
+        private Timer ping;
+        private uint pingNumber;
+
+        internal bool StopReconnecting => this.stopReconnecting;
+
+        public ClientSession(
+          string serverAddress,
+          ConnectionSettings settings,
+          Action<string, List<byte[]>> receive,
+          Action<string, ISession> sessionEnding,
+          IThreadSafeSocketFactory socketFactory,
+          TimeSpan heartbeatTimeout)
+          : base(settings, receive, sessionEnding)
+        {
+            this.remotePeer = serverAddress;
+            this.logInfo = string.Format("peer [{0}]", (object) this.remotePeer);
+            this.socketFactory = socketFactory;
+            this.messageProcessors[SessionMessage.Welcome] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Welcome), frames));
+            this.messageProcessors[SessionMessage.Challenge] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Challenge), frames));
+            this.messageProcessors[SessionMessage.Success] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Success), frames));
+            this.socket = socketFactory.CreateClientSocket(this.remotePeer, (ISession) this, null);
+            this.protocol = new ClientHandshakeProtocol(settings.Security, serverAddress);
+            this.TrySendMessage(this.protocol.InitialMessage);
+            this.HeartbeatTimeout = heartbeatTimeout;
+            this.pingInterval = TimeSpan.FromTicks(this.HeartbeatTimeout.Ticks / 2L);
+        }
+
+        protected override void Establish(List<byte[]> handshake, byte[][] reply)
+        {
+            this.ApplySessionSettings(handshake);
+            this.ExchangeReadyMessages();
+        }
+
+        private void ApplySessionSettings(List<byte[]> settingsFrames)
+        {
+            Dictionary<string, byte[]> dictionary = settingsFrames.KeyValuePairs();
+            byte[] withSessionId = this.encryption.Unwrap(dictionary[ClientSession.sessionIdKey]);
+            this.remoteSocketId = this.encryption.Unwrap(dictionary[ClientSession.serverIdentityKey]);
+            this.LifeTime = TimeSpan.FromSeconds(double.Parse(this.encryption.Unwrap(dictionary[ClientSession.sessionLifeTimeKey]).String(), CultureInfo.InvariantCulture));
+            this.RemotePeerName = this.remoteSocketId.String();
+            IThreadSafeSocket threadSafeSocket = this.socket;
+            this.socket = this.socketFactory.CreateClientSocket(this.remotePeer, (ISession) this, withSessionId);
+            this.socketFactory.Release(threadSafeSocket);
+            this.logInfo = string.Format("peer [{0}({1})], session [{2}]", (object) this.remotePeer, (object) this.RemotePeerName, (object) withSessionId.String());
+            Session.logger.Trace(string.Format("[{0}] Session established with lifeTime [{1}].", (object) this.logInfo, (object) this.LifeTime));
+        }
+
+        private async void ExchangeReadyMessages()
+        {
+            this.messageProcessors[SessionMessage.Ready] = new Action<List<byte[]>>(this.ProcessReady);
+            byte[][] readyMessage = new byte[7][]
+            {
+        SessionMessages.Bytes(SessionMessage.Ready),
+        "clientId".Bytes(),
+        this.settings.LocalPeerName,
+        "clientType".Bytes(),
+        this.settings.LocalPeerType.Bytes(),
+        ClientSession.pingIntervalKey.Bytes(),
+        this.pingInterval.TotalSeconds.ToString((IFormatProvider) CultureInfo.InvariantCulture).Bytes()
+            };
+            do
+            {
+                this.TrySendMessage(readyMessage);
+            }
+            while (!await this.IsReady.Before<bool>(TimeSpan.FromMilliseconds(200.0), false).ConfigureAwait(false));
+        }
+
+        private void ProcessReady(List<byte[]> frames)
+        {
+            lock (this.IsReady)
+            {
+                if (this.IsReady.IsCompleted)
+                    return;
+                this.messageProcessors.Remove(SessionMessage.Welcome);
+                this.messageProcessors.Remove(SessionMessage.Challenge);
+                this.messageProcessors.Remove(SessionMessage.Success);
+                this.ping = new Timer(_ =>
+                {
+                    byte[][] frames1 = new byte[2][];
+                    frames1[0] = SessionMessages.Bytes(SessionMessage.Ping);
+                    int index = 1;
+                    uint num = this.pingNumber;
+                    this.pingNumber = num + 1U;
+                    string value = num.ToString();
+                    frames1[index] = value.Bytes();
+                    this.TrySendMessage(frames1);
+                }, (object) null, this.pingInterval, this.pingInterval);
+                this.SetReady();
+            }
+        }
+
+        protected override void Dispose(string message, bool isError = false)
+        {
+            Timer ping = this.ping;
+            if (ping != null)
+                ping.Dispose();
+            this.ping = (Timer) null;
+            base.Dispose(message, isError);
+            if (this.socket != null)
+                this.socketFactory.Release(this.socket);
+            this.socket = (IThreadSafeSocket) null;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Evnefen
+{
+    internal class HandshakeMismatch : Exception
+    {
+        public HandshakeMismatch(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Evnefen
+{
+    public enum MessageType
+    {
+        Message,
+        Request,
+        Reply,
+        Error,
+        Failure
+    }
+}

@@ -1,0 +1,8 @@
+namespace Evnefen
+{
+    public enum Protocol
+    {
+        tcp,
+        ipc
+    }
+}

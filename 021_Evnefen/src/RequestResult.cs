@@ -1,0 +1,10 @@
+namespace Evnefen
+{
+    public enum RequestResult
+    {
+        CouldNotSend,
+        CouldNotReply,
+        Failed,
+        Succeeded
+    }
+}

@@ -1,0 +1,7 @@
+namespace Evnefen
+{
+	internal enum SecurityProtocol {
+		plain,
+		symmetricKey
+	};
+}
