@@ -30,7 +30,7 @@ namespace Evnefen
             this.messageProcessors[SessionMessage.Welcome] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Welcome), frames));
             this.messageProcessors[SessionMessage.Challenge] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Challenge), frames));
             this.messageProcessors[SessionMessage.Success] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Success), frames));
-            this.socket = socketFactory.CreateClientSocket(this.remotePeer, (ISession) this, null);
+            this.socket = socketFactory.CreateClientSocket(this.remotePeer, (IReceiver) this, null);
             this.protocol = new ClientHandshakeProtocol(settings.Security, serverAddress);
             this.TrySendMessage(this.protocol.InitialMessage);
             this.HeartbeatTimeout = heartbeatTimeout;
@@ -51,7 +51,7 @@ namespace Evnefen
             this.LifeTime = TimeSpan.FromSeconds(double.Parse(this.encryption.Unwrap(dictionary[ClientSession.sessionLifeTimeKey]).String(), CultureInfo.InvariantCulture));
             this.RemotePeerName = this.remoteSocketId.String();
             IThreadSafeSocket threadSafeSocket = this.socket;
-            this.socket = this.socketFactory.CreateClientSocket(this.remotePeer, (ISession) this, withSessionId);
+            this.socket = this.socketFactory.CreateClientSocket(this.remotePeer, (IReceiver) this, withSessionId);
             this.socketFactory.Release(threadSafeSocket);
             this.logInfo = string.Format("peer [{0}({1})], session [{2}]", (object) this.remotePeer, (object) this.RemotePeerName, (object) withSessionId.String());
             Session.logger.Trace(string.Format("[{0}] Session established with lifeTime [{1}].", (object) this.logInfo, (object) this.LifeTime));
@@ -74,7 +74,7 @@ namespace Evnefen
             {
                 this.TrySendMessage(readyMessage);
             }
-            while (!await this.IsReady.Before<bool>(TimeSpan.FromMilliseconds(200.0), false).ConfigureAwait(false));
+            while (!await this.IsReady.Before(TimeSpan.FromMilliseconds(200.0), false).ConfigureAwait(false));
         }
 
         private void ProcessReady(List<byte[]> frames)

@@ -105,7 +105,7 @@ namespace Evnefen
 
         public void MessageHandler(string remotePeer, MessageHeader header, List<byte[]> payload)
         {
-            if (!container.HandlerProvider.TryGetHandler(header.Service, out HandlerProvider.MessageHandler handler))
+            if (!container.HandlerProvider.TryGetHandler(header.Service, out MessageHandler handler))
             {
                 Error(remotePeer, $"Failed to process incoming message, no handler found for address [{header.Service}].", header.Id);
                 return;
@@ -127,7 +127,7 @@ namespace Evnefen
 
         private async void RequestHandler(string remotePeer, MessageHeader requestHeader, List<byte[]> payload)
         {
-            if (!container.HandlerProvider.TryGetHandler(requestHeader.Service, out HandlerProvider.RequestHandler handler))
+            if (!container.HandlerProvider.TryGetHandler(requestHeader.Service, out RequestHandler handler))
             {
                 Error(remotePeer, $"Failed to process incoming request, no handler found for address [{requestHeader.Service}].", requestHeader.Id);
                 return;

@@ -16,19 +16,6 @@ using System.Linq;
 
 namespace Evnefen
 {
-    public enum Encryption
-    {
-        None,
-        /// <summary>
-        /// AES 128 in Galois/Counter mode.
-        /// </summary>
-        Aes128,
-        /// <summary>
-        /// AES 256 Galois/Counter mode.
-        /// </summary>
-        Aes256
-    }
-
     public class SecuritySettings
     {
         public readonly StoreName CertificateStoreName;
@@ -45,7 +32,7 @@ namespace Evnefen
         internal readonly SecurityProtocol Protocol;
 
         /// <summary>
-        /// Encryption keeps its default, the first member None, so ToString prints only "None".
+        /// Encryption keeps its default, the first member Plain, so ToString prints only "Plain".
         /// </summary>
         public SecuritySettings() => Protocol = SecurityProtocol.plain;
 
@@ -56,14 +43,14 @@ namespace Evnefen
             ValidateServerCertificateHost = validateServerCertificateHost;
             Encryption = encryption;
             // Certificate-based settings always select the symmetricKey protocol, even when
-            // encryption is None.
+            // encryption is Plain.
             Protocol = SecurityProtocol.symmetricKey;
         }
 
         public override string ToString()
         {
             // Settings with no encryption print only the encryption value.
-            if (Encryption == Encryption.None)
+            if (Encryption == Encryption.Plain)
                 return $"{Encryption}";
             return $"{nameof(CertificateThumbprint)} [{CertificateThumbprint}], {nameof(CertificateStoreName)} [{CertificateStoreName}], {nameof(ValidateServerCertificateHost)} [{ValidateServerCertificateHost}], {nameof(Encryption)} [{Encryption}]";
         }
