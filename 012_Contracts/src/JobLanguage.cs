@@ -37,5 +37,11 @@ namespace Contracts
         /// </summary>
         Ejl,
         Other,
+        PaginatedHp,
+        Nt,
+        Ntf,
+        Automatic,
+        OctetStream,
+        Undefined,
     }
 }

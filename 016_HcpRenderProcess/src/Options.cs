@@ -61,19 +61,19 @@ namespace HcpRenderProcess
       switch (jobLanguage)
       {
         case JobLanguage.PaginatedHp:
-        case JobLanguage.PJL:
-        case JobLanguage.PCL:
+        case JobLanguage.Pjl:
+        case JobLanguage.Pcl:
           return OutputType.HCPRENDER_OUTPUT_HCPRP;
 
-        case JobLanguage.PCLXL:
+        case JobLanguage.PclXl:
           return OutputType.HCPRENDER_OUTPUT_NATIVE_PWG;
 
         case JobLanguage.Nt:
         case JobLanguage.Ntf:
         case JobLanguage.Automatic:
         case JobLanguage.OctetStream:
-        case JobLanguage.PS:
-        case JobLanguage.XpsType:
+        case JobLanguage.PostScript:
+        case JobLanguage.Xps:
         default:
           return OutputType.HCPRENDER_OUTPUT_PNG;
       }
