@@ -9,9 +9,9 @@ namespace Configuration
         {
             switch (brand)
             {
-                case TORLETEC:
+                case TorleTec:
                     return "TorleTec SafeQ";
-                case VALLANOR:
+                case KM:
                     return "Dispatcher Paragon";
                 default:
                     return "TorleTec SafeQ";
@@ -21,9 +21,9 @@ namespace Configuration
         {
             switch (brand)
             {
-                case TORLETEC:
+                case TorleTec:
                     return new Uri(@"pack://application:,,,/Resources/TorleTecApplicationIcon.ico", UriKind.RelativeOrAbsolute);
-                case VALLANOR:
+                case KM:
                     return new Uri(@"pack://application:,,,/Resources/KMIcon.ico", UriKind.RelativeOrAbsolute);
                 default:
                     return new Uri(@"pack://application:,,,/Resources/TorleTecApplicationIcon.ico", UriKind.RelativeOrAbsolute);

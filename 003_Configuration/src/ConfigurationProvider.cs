@@ -314,7 +314,7 @@ namespace Configuration
         {
             configurationUpdater?.Dispose();
             configurationUpdater = null;
-            remoteConfigurationProvider.Stop();
+            remoteConfigurationProvider?.Stop();
         }
 
         public void Dispose()

@@ -1,6 +1,5 @@
 using Configuration.Attributes;
 using System;
-using Configuration.Base;
 
 namespace Configuration
 {

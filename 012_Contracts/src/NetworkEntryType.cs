@@ -3,6 +3,9 @@ namespace Contracts
     public enum NetworkEntryType
     {
         NrgGroup,
-        DefaultFlexiSpooler
+        DefaultFlexiSpooler,
+        System,
+        Api,
+        LocationService
     }
 }
