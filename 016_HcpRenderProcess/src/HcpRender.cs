@@ -60,7 +60,7 @@ namespace HcpRenderProcess
         var result = HcprenderApi.hcprender_render(context, options.PrinterVendor, PathToJob);
         if (result != RenderResult.HCPRENDER_OK)
         {
-          Console.WriteLine("Render failed with result {0} ({1})", result.ToString(), result);
+          Console.WriteLine("Render failed with result {0} ({1})", result.ToString(), (int)result);
           return false;
         }
         logger.Debug("Job rendering has finished.");
