@@ -184,12 +184,12 @@ namespace InstallCommander
             [Value(0, Required = true, HelpText = "Thumbprint to match.")]
             public string Thumbprint { get; set; }
         }
-        public static void Main(string[] args)
+        public static int Main(string[] args)
         {
             // ParseArguments only recognises the verb types listed here, and MapResult needs one
             // lambda per listed type. A verb class added above must be added in both places, or it
             // is either not parsed or has no handler.
-            CommandLine.Parser.Default.ParseArguments<StopServiceOptions, ConvertToJsonOptions,
+            return CommandLine.Parser.Default.ParseArguments<StopServiceOptions, ConvertToJsonOptions,
                 ConvertFromJsonOptions, CompareVersionsOptions, CountPrinterQueuesOptions, SetAccessRulesForUsersOptions,
                 SaveAclOptions, UpdateConfigOptions, AddPrintPortOptions, ServiceStatusOptions, ReadConfigOptions,
                 RemovePrinterAndPortsOptions, StopProcessByNameOptions, RemoveDirectoriesOptions, CountCertificatesOptions,
@@ -253,17 +253,17 @@ namespace InstallCommander
 
         private static int RunCompareVersions(CompareVersionsOptions opts)
         {
-            // Whatever CompareVersions reports, it reports itself; this handler returns 0 whenever
-            // the call does not throw, and it does not catch exceptions.
-            SystemUtilities.CompareVersions(opts.VersionPresent, opts.MinimalUpdateVersion);
+            // Prints the comparison (below 0, 0 or above 0); this handler returns 0 whenever the
+            // call does not throw, and it does not catch exceptions.
+            Console.WriteLine(SystemUtilities.CompareVersions(opts.VersionPresent, opts.MinimalUpdateVersion));
             return 0;
         }
 
         private static int RunCountPrinterQueues(CountPrinterQueuesOptions opts)
         {
-            // As with CompareVersions, 0 is returned whenever the call completes, and exceptions
-            // are not caught here.
-            SystemUtilities.CountPrinterQueues(opts.PrinterName);
+            // As with CompareVersions, the count is printed, 0 is returned whenever the call
+            // completes, and exceptions are not caught here.
+            Console.WriteLine(SystemUtilities.CountPrinterQueues(opts.PrinterName));
             return 0;
         }
 
@@ -360,9 +360,8 @@ namespace InstallCommander
         {
             try
             {
-                // Any status output comes from SystemUtilities.GetServiceStatus itself; this
-                // wrapper only turns an exception into 1.
-                SystemUtilities.GetServiceStatus(options.ServiceName, null);
+                // The status is printed; an exception becomes 1.
+                Console.WriteLine(SystemUtilities.GetServiceStatus(options.ServiceName, null));
                 return 0;
             }
             catch (Exception ex)
