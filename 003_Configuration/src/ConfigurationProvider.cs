@@ -137,7 +137,8 @@ namespace Configuration
 
             configuration[spoolerIdKey] = spoolerId;
 
-            var localConfiguration = JsonConvert.SerializeObject(configuration, Formatting.Indented);
+            // The file keeps its backslashes unescaped, as GetLocalConfiguration reads it.
+            var localConfiguration = JsonConvert.SerializeObject(configuration, Formatting.Indented).Replace("\\\\", "\\");
             File.WriteAllText(configurationPath, localConfiguration);
         }
 

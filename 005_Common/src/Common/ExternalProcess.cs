@@ -51,9 +51,13 @@ namespace Common
 				errorOutput += args.Data;
 
 			// Exit code 0 counts as success. The handlers are attached before Start so no event is
-			// missed, and Exited fires only because EnableRaisingEvents was set.
+			// missed, and Exited fires only because EnableRaisingEvents was set. Exited can fire
+			// before the last output has been read: WaitForExit waits for the end of both streams.
 			process.Exited += (sender, args) =>
+			{
+				process.WaitForExit();
 				processExecution.TrySetResult(new ProcessResult(process.ExitCode == 0, standardOutput, errorOutput));
+			};
 
 			if (!process.Start())
 			{

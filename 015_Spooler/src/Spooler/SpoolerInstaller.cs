@@ -22,6 +22,10 @@ namespace Spooler {
           .For<FileTrigger>());
       container.Register(
         Component
+          .For<ISpoolerService>()
+          .ImplementedBy<SpoolerService>());
+      container.Register(
+        Component
           .For<IJobDeliveryProgressSource>()
           .ImplementedBy<JobDeliveryProgressSource>()
           .LifestyleTransient());

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Configuration;
+using Contracts;
+using Logging;
+using Newtonsoft.Json;
+using NLog;
+using static Contracts.JobSuffixes;
+
+namespace JobStores
+{
+    /// <summary>
+    ///     Receives a job's data into the receiving folder; a saved job is moved into the job store folder as
+    ///     <c>&lt;jobId&gt;</c> with the JobData suffix, beside its JobInfo as JSON.
+    /// </summary>
+    public class JobStore : IJobStore
+    {
+        private const long megabyte = 1024 * 1024;
+
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        private readonly IJobStoreConfiguration configuration;
+
+        private bool diskSpaceAvailable = true;
+
+        public JobStore(IJobStoreConfiguration configuration)
+        {
+            this.configuration = configuration;
+            Directory.CreateDirectory(ReceivingPath);
+        }
+
+        private string ReceivingPath => Path.Combine(configuration.Path, configuration.ReceivingFolder);
+
+        private string DataPath(string folder, Guid jobId) => Path.Combine(folder, jobId + jobItemSuffixes[typeof(JobData)]);
+
+        private string MetadataPath(Guid jobId) => Path.Combine(configuration.Path, jobId + jobItemSuffixes[typeof(JobMetadata)]);
+
+        public Stream Create(Guid jobId)
+        {
+            return new FileStream(DataPath(ReceivingPath, jobId), FileMode.Create, FileAccess.Write, FileShare.Read,
+                configuration.BufferSize, FileOptions.Asynchronous);
+        }
+
+        public async Task Save(Guid jobId, JobInfo jobInfo)
+        {
+            string receivedData = DataPath(ReceivingPath, jobId);
+            if (File.Exists(receivedData))
+            {
+                File.Move(receivedData, DataPath(configuration.Path, jobId));
+            }
+
+            using (var writer = new StreamWriter(MetadataPath(jobId)))
+            {
+                await writer.WriteAsync(JsonConvert.SerializeObject(jobInfo)).ConfigureAwait(false);
+            }
+            logger.Debug($"Job [{jobId}] saved to job store [{configuration.Path}].");
+        }
+
+        public bool HasAvailableDiskSpace()
+        {
+            long freeSpace = new DriveInfo(Path.GetFullPath(configuration.Path)).AvailableFreeSpace / megabyte;
+            long required = diskSpaceAvailable ? configuration.MinimumDiskSpaceRequired : configuration.MinimumDiskSpaceRequiredToResumeReception;
+            bool available = freeSpace >= required;
+            if (available != diskSpaceAvailable)
+            {
+                var logEvent = available ? LogEvents.DiskSpaceAvailable : LogEvents.DiskSpaceNotAvailable;
+                logger.Log(available ? LogLevel.Info : LogLevel.Warn, $"Free disk space [{freeSpace} MB] for the job store, required [{required} MB]: reception {(available ? "resumes" : "pauses")}. [{logEvent}]");
+                diskSpaceAvailable = available;
+            }
+
+            return available;
+        }
+
+        public IEnumerable<JobInfo> GetStoredJobs()
+        {
+            return Directory.GetFiles(configuration.Path, "*" + jobItemSuffixes[typeof(JobMetadata)])
+                .Select(path => JsonConvert.DeserializeObject<JobInfo>(File.ReadAllText(path)))
+                .ToList();
+        }
+    }
+}
