@@ -37,7 +37,7 @@ namespace HttpServer
         /// <inheritdoc />
         protected override void HandleUnauthorizedRequest(HttpActionContext actionContext)
         {
-            var httpAuthenticationConfiguration = new HttpAuthenticationConfiguration(HttpAuthenticationMethod.ActiveDirectory,
+            var httpAuthenticationConfiguration = new HttpAuthenticationConfiguration(HttpAuthenticationMethod.AzureActiveDirectory,
                 new Dictionary<string, string>
                 {
                     { "AzureApplicationIdUri", securityConfiguration.AzureApplicationIdUri },

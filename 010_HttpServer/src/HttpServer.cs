@@ -180,7 +180,7 @@ namespace HttpServer
                 binding.Delete(ipEndPoint);
             }
 
-            var storeName = (StoreName)(this.securityConfiguration.CertificateSource == CertificateSource.WindowsStore ? this.securityConfiguration.CertificateStore : StoreName.My);
+            var storeName = (StoreName)(this.securityConfiguration.CertificateSource == CertificateSource.WindowsCertificationStore ? this.securityConfiguration.CertificateStore : StoreName.My);
             binding.Bind(new SslCertBinding.Net.CertificateBinding(thumbprint, storeName, ipEndPoint, appId));
         }
 
@@ -195,7 +195,7 @@ namespace HttpServer
             this.configuration.Services.Clear(typeof(IHttpControllerActivator));
             this.configuration.DependencyResolver = new CustomDependencyResolver(this.container);
             this.configuration.Filters.Add(new ActivityActionFilterAttribute());
-            if (this.securityConfiguration.HttpAuthenticationMethod == HttpAuthenticationMethod.ActiveDirectory)
+            if (this.securityConfiguration.HttpAuthenticationMethod == HttpAuthenticationMethod.AzureActiveDirectory)
             {
                 this.configuration.Filters.Add(new AuthorizeWithResponseFilter(this.securityConfiguration));
             }
@@ -240,7 +240,7 @@ namespace HttpServer
                 }
             });
 
-            if (this.securityConfiguration.HttpAuthenticationMethod == HttpAuthenticationMethod.ActiveDirectory)
+            if (this.securityConfiguration.HttpAuthenticationMethod == HttpAuthenticationMethod.AzureActiveDirectory)
             {
                 builder.UseWindowsAzureActiveDirectoryBearerAuthentication(
                     new WindowsAzureActiveDirectoryBearerAuthenticationOptions

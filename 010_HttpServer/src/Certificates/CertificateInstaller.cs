@@ -44,7 +44,7 @@ namespace HttpServer.Certificates
         {
             switch (this.configuration.CertificateSource)
             {
-                case CertificateSource.WindowsStore:
+                case CertificateSource.WindowsCertificationStore:
                     this.logger.Debug($"Windows Store certificate source selected. Store:[{this.configuration.CertificateStore}] Identifier:[{this.configuration.CertificateId}]");
                     if (!this.FindCertificate(this.configuration.CertificateStore, out thumbprint))
                     {
@@ -64,7 +64,7 @@ namespace HttpServer.Certificates
                     }
 
                     return this.InstallCertificate(this.configuration.CertificateFilePath, out thumbprint);
-                case CertificateSource.InstallerDefault:
+                case CertificateSource.Default:
                     this.logger.Debug("Default certificate store selected in configuration.");
                     return this.InstallCertificate(this.defaultCertificatePath, out thumbprint);
                 
