@@ -150,6 +150,7 @@ namespace JobListener
             {
                 job?.Data?.Dispose();
                 saving.TrySetResult(null);
+                initializing.TrySetResult(null);
             }
         }
 

@@ -78,6 +78,7 @@ namespace JobListener
                 logger.ErrorWithDump(e, $"Error during receiving LPR job [{jobId}]. Rejecting job.", receiveConfiguration.DumpMemoryOnCrash);
                 saving.SetResult(null);
             }
+            initializing.TrySetResult(null);
         }
 
         private async Task<byte> ReadByte()
@@ -172,6 +173,10 @@ namespace JobListener
                 }
             }
 
+            if (jobInfo == null)
+            {
+                throw new LprException($"No control file received, jobId=[{jobId}].");
+            }
             jobInfo.Size = realJobLength;
             await jobStore.Save(jobInfo.Id, jobInfo).ConfigureAwait(false);
             saving.SetResult(realJobLength);
