@@ -235,7 +235,7 @@ namespace Tests
         [Fact]
         public void ReceptionPausesWhileDiskSpaceIsUnderTheMinimum()
         {
-            var spooler = Start(", \"minimumDiskSpaceRequired\": 1000000000000");
+            var spooler = Start(", \"minimumDiskSpaceRequired\": 1000000000000, \"minimumDiskSpaceRequiredToResumeReception\": 1000000000000");
             bool refused = false;
             for (int i = 0; i < 100 && !refused; i++)
             {
