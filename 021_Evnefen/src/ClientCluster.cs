@@ -63,9 +63,10 @@ namespace Evnefen
         protected override Task<bool> TryConnect() => TryConnect(-1);
 
         /// <summary>
-        /// The loop exits only on success and restarts at index 0 after the last member. The member
-        /// that just lost its connection is skipped once and retried from the next round: with
-        /// three members and lastActiveClient 1, the order is 0, 2, 0, 1, 2 and so on.
+        /// The loop exits on success or once the cluster is disconnected, and restarts at index 0
+        /// after the last member. The member that just lost its connection is skipped once and
+        /// retried from the next round: with three members and lastActiveClient 1, the order is
+        /// 0, 2, 0, 1, 2 and so on.
         /// </summary>
         async Task<bool> TryConnect(int lastActiveClient)
         {
@@ -73,8 +74,9 @@ namespace Evnefen
             activeClient = -1;
             if (clients.Count == 1)
                 return await TryConnectClient(0).ConfigureAwait(false);
+            var disconnected = disconnecting.Task;
             // Client 0 is connected first so every client start their connection phase with client 0.
-            for (int i = 0; ; i = i == clients.Count - 1 ? 0 : i + 1)
+            for (int i = 0; !disconnected.IsCompleted; i = i == clients.Count - 1 ? 0 : i + 1)
             {
                 if (i == lastActiveClient)
                     lastActiveClient = -1; // Requested server address lost, trying others.
@@ -82,6 +84,7 @@ namespace Evnefen
                     return true;
                 logger.Trace($"Could not connect to [{clients[i].ServerAddress}] in time, trying to connect the next client.");
             }
+            return false;
         }
 
         async Task<bool> TryConnectClient(int newClient)
@@ -183,12 +186,12 @@ namespace Evnefen
         }
 
         /// <summary>
-        /// Releases the active member and clears the index before the base class resets usage, the
-        /// connected state and Connecting.
+        /// Releases the active member, or the one still connecting, and clears the index before the
+        /// base class resets usage, the connected state and Connecting.
         /// </summary>
         protected override void DropConnection()
         {
-            Client?.Disconnect();
+            clients.ForEach(c => c.Disconnect());
             activeClient = -1;
             base.DropConnection();
         }
