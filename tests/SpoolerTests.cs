@@ -38,6 +38,7 @@ namespace Tests
         private static readonly byte[] data = Encoding.ASCII.GetBytes("\x1b%-12345X@PJL\r\n%!PS\n%%Page: 1 1\nshowpage\n");
         private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly string previousFolder = Environment.CurrentDirectory;
+        private Spooler.Spooler spooler;
 
         public SpoolerTests()
         {
@@ -47,30 +48,34 @@ namespace Tests
 
         public void Dispose()
         {
+            if (spooler != null)
+            {
+                Stop();
+            }
             Environment.CurrentDirectory = previousFolder;
             Directory.Delete(folder, true);
         }
 
-        private static Spooler.Spooler Start(string extraConfig = "")
+        private void Start(string extraConfig = "")
         {
             File.WriteAllText("spooler.config", "{" + config + extraConfig + "}");
-            var spooler = new Spooler.Spooler();
+            spooler = new Spooler.Spooler();
             Assert.True(spooler.Initialize());
             Assert.True(spooler.Start(null));
             spooler.RunJobRecovery();
-            return spooler;
         }
 
-        private static void Stop(Spooler.Spooler spooler)
+        private void Stop()
         {
             var communication = new RemoteTask();
             spooler.StopCommunication(communication);
             var stopping = new RemoteTask();
             spooler.Stop(stopping);
+            spooler = null;
             Assert.True(Task.WhenAll(communication.Task, stopping.Task).Wait(10000));
         }
 
-        private static JobInfo WaitForStoredJob(Spooler.Spooler spooler, string title)
+        private JobInfo WaitForStoredJob(string title)
         {
             var jobStore = spooler.Container.Resolve<IJobStore>();
             for (int i = 0; i < 200; i++)
@@ -116,13 +121,13 @@ namespace Tests
         [Fact]
         public void StartsServesHttpAndStops()
         {
-            var spooler = Start();
+            Start();
             using (var client = new HttpClient())
             {
                 Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("http://127.0.0.1:18080/").Result.StatusCode);
             }
 
-            Stop(spooler);
+            Stop();
 
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", lprPort));
         }
@@ -165,11 +170,11 @@ namespace Tests
         [Fact]
         public void LprJobIsStoredWithItsJobInfo()
         {
-            var spooler = Start();
+            Start();
             SendLprJob(data.Length);
 
-            JobInfo job = WaitForStoredJob(spooler, "report");
-            Stop(spooler);
+            JobInfo job = WaitForStoredJob("report");
+            Stop();
 
             Assert.Equal("alice", job.ReceivedUserName);
             Assert.Equal("secure", job.QueueName);
@@ -179,11 +184,11 @@ namespace Tests
         [Fact]
         public void LprDataFileOfUncountedSizeEndsAtTheEmptyFileMarker()
         {
-            var spooler = Start();
+            Start();
             SendLprJob(125899906843000);
 
-            JobInfo job = WaitForStoredJob(spooler, "report");
-            Stop(spooler);
+            JobInfo job = WaitForStoredJob("report");
+            Stop();
 
             AssertStored(job);
         }
@@ -191,7 +196,7 @@ namespace Tests
         [Fact]
         public void LprJobWithoutControlFileIsRefused()
         {
-            var spooler = Start();
+            Start();
             using (var lpr = new TcpClient("127.0.0.1", lprPort))
             {
                 NetworkStream stream = lpr.GetStream();
@@ -200,7 +205,7 @@ namespace Tests
                 Assert.Equal(0, Send(stream, "\x09unknown\n"));
                 Assert.Equal(1, stream.ReadByte());
             }
-            Stop(spooler);
+            Stop();
 
             Assert.Empty(Directory.GetFiles(Path.Combine(folder, "JobStore"), "*.json"));
         }
@@ -208,7 +213,7 @@ namespace Tests
         [Fact]
         public void LegacyClientJobIsStored()
         {
-            var spooler = Start();
+            Start();
             byte[] compressed = ZlibStream.CompressBuffer(data);
             using (var client = new TcpClient("127.0.0.1", legacyPort))
             {
@@ -225,8 +230,8 @@ namespace Tests
                 stream.Write(messages, 0, messages.Length);
             }
 
-            JobInfo job = WaitForStoredJob(spooler, "legacy");
-            Stop(spooler);
+            JobInfo job = WaitForStoredJob("legacy");
+            Stop();
 
             Assert.Equal("bob", job.SafeQUserName);
             AssertStored(job);
@@ -235,7 +240,7 @@ namespace Tests
         [Fact]
         public void ReceptionPausesWhileDiskSpaceIsUnderTheMinimum()
         {
-            var spooler = Start(", \"minimumDiskSpaceRequired\": 1000000000000, \"minimumDiskSpaceRequiredToResumeReception\": 1000000000000");
+            Start(", \"minimumDiskSpaceRequired\": 1000000000000, \"minimumDiskSpaceRequiredToResumeReception\": 1000000000000");
             bool refused = false;
             for (int i = 0; i < 100 && !refused; i++)
             {
@@ -249,7 +254,7 @@ namespace Tests
                     refused = true;
                 }
             }
-            Stop(spooler);
+            Stop();
 
             Assert.True(refused);
         }
@@ -265,7 +270,8 @@ namespace Tests
             LogManager.Configuration.AddRuleForAllLevels(log);
             LogManager.Configuration = LogManager.Configuration;
 
-            Stop(Start());
+            Start();
+            Stop();
 
             LogManager.Configuration.RemoveTarget(log.Name);
             Assert.Contains(log.Logs, line => line.Contains($"Recovering job [{job.Id}]"));

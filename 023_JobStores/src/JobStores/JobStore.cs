@@ -52,10 +52,13 @@ namespace JobStores
                 File.Move(receivedData, DataPath(configuration.Path, jobId));
             }
 
-            using (var writer = new StreamWriter(MetadataPath(jobId)))
+            // The JobInfo is written in the receiving folder and then moved: a job is stored once its JobInfo is there.
+            string receivedMetadata = Path.Combine(ReceivingPath, Path.GetFileName(MetadataPath(jobId)));
+            using (var writer = new StreamWriter(receivedMetadata))
             {
                 await writer.WriteAsync(JsonConvert.SerializeObject(jobInfo)).ConfigureAwait(false);
             }
+            File.Move(receivedMetadata, MetadataPath(jobId));
             logger.Debug($"Job [{jobId}] saved to job store [{configuration.Path}].");
         }
 
