@@ -3,14 +3,15 @@
  * It keeps what HcpRenderProcess calls and renders no print data: hcprender_render checks that the
  * input file exists and is not empty, then writes one blank A4 page (595 x 842 at 72 dpi, white)
  * of the requested output type to the output file:
- * - PNG: an 8-bit grayscale PNG image;
+ * - PNG: a white PNG image;
  * - NATIVE_PWG: a PWG raster stream ("RaS2", one page header, 8-bit sgray lines);
  * - HCPRP: that format isn't public; the stand-in writes one ASCII line instead:
  *   "HCPRP blank page A4 595x842 vendor <vendor>".
  */
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -117,23 +118,12 @@ namespace HcprenderWrapper
 
     private static void WritePng(Stream output)
     {
-      var raw = new byte[(Width + 1) * Height]; // each row: filter type 0, then its gray values
-      for (var i = 0; i < raw.Length; i++) raw[i] = i % (Width + 1) == 0 ? (byte)0 : White;
-      var zlib = new MemoryStream();
-      zlib.WriteByte(0x78);
-      zlib.WriteByte(0x9C);
-      using (var deflate = new DeflateStream(zlib, CompressionLevel.Optimal, true))
-        deflate.Write(raw, 0, raw.Length);
-      WriteUInt32(zlib, Adler32(raw));
-
-      output.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
-      var header = new MemoryStream();
-      WriteUInt32(header, Width);
-      WriteUInt32(header, Height);
-      header.Write(new byte[] { 8, 0, 0, 0, 0 }, 0, 5); // 8 bits, grayscale, deflate, no filter, no interlace
-      WriteChunk(output, "IHDR", header.ToArray());
-      WriteChunk(output, "IDAT", zlib.ToArray());
-      WriteChunk(output, "IEND", new byte[0]);
+      using (var bitmap = new Bitmap(Width, Height, PixelFormat.Format24bppRgb))
+      {
+        using (var graphics = Graphics.FromImage(bitmap))
+          graphics.Clear(Color.White);
+        bitmap.Save(output, ImageFormat.Png);
+      }
     }
 
     private static void WritePwg(Stream output)
@@ -175,45 +165,6 @@ namespace HcprenderWrapper
         output.WriteByte((byte)(Math.Min(left, 256) - 1));
         line.WriteTo(output);
       }
-    }
-
-    private static void WriteChunk(Stream output, string type, byte[] data)
-    {
-      var typeAndData = new byte[4 + data.Length];
-      Encoding.ASCII.GetBytes(type, 0, 4, typeAndData, 0);
-      Array.Copy(data, 0, typeAndData, 4, data.Length);
-      WriteUInt32(output, (uint)data.Length);
-      output.Write(typeAndData, 0, typeAndData.Length);
-      WriteUInt32(output, Crc32(typeAndData));
-    }
-
-    private static uint Crc32(byte[] data)
-    {
-      var crc = 0xFFFFFFFFu;
-      foreach (var b in data)
-      {
-        crc ^= b;
-        for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-      }
-      return crc ^ 0xFFFFFFFFu;
-    }
-
-    private static uint Adler32(byte[] data)
-    {
-      uint a = 1, b = 0;
-      foreach (var d in data)
-      {
-        a = (a + d) % 65521;
-        b = (b + a) % 65521;
-      }
-      return (b << 16) | a;
-    }
-
-    private static void WriteUInt32(Stream output, uint value)
-    {
-      var bytes = new byte[4];
-      PutUInt32(bytes, 0, value);
-      output.Write(bytes, 0, 4);
     }
 
     private static void PutUInt32(byte[] buffer, int offset, uint value)
