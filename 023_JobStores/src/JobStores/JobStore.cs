@@ -34,31 +34,29 @@ namespace JobStores
 
         private string ReceivingPath => Path.Combine(configuration.Path, configuration.ReceivingFolder);
 
-        private string DataPath(string folder, Guid jobId) => Path.Combine(folder, jobId + jobItemSuffixes[typeof(JobData)]);
-
-        private string MetadataPath(Guid jobId) => Path.Combine(configuration.Path, jobId + jobItemSuffixes[typeof(JobMetadata)]);
+        private static string ItemPath<TItem>(string folder, Guid jobId) => Path.Combine(folder, jobId + jobItemSuffixes[typeof(TItem)]);
 
         public Stream Create(Guid jobId)
         {
-            return new FileStream(DataPath(ReceivingPath, jobId), FileMode.Create, FileAccess.Write, FileShare.Read,
+            return new FileStream(ItemPath<JobData>(ReceivingPath, jobId), FileMode.Create, FileAccess.Write, FileShare.Read,
                 configuration.BufferSize, FileOptions.Asynchronous);
         }
 
         public async Task Save(Guid jobId, JobInfo jobInfo)
         {
-            string receivedData = DataPath(ReceivingPath, jobId);
+            string receivedData = ItemPath<JobData>(ReceivingPath, jobId);
             if (File.Exists(receivedData))
             {
-                File.Move(receivedData, DataPath(configuration.Path, jobId));
+                File.Move(receivedData, ItemPath<JobData>(configuration.Path, jobId));
             }
 
             // The JobInfo is written in the receiving folder and then moved: a job is stored once its JobInfo is there.
-            string receivedMetadata = Path.Combine(ReceivingPath, Path.GetFileName(MetadataPath(jobId)));
+            string receivedMetadata = ItemPath<JobMetadata>(ReceivingPath, jobId);
             using (var writer = new StreamWriter(receivedMetadata))
             {
                 await writer.WriteAsync(JsonConvert.SerializeObject(jobInfo)).ConfigureAwait(false);
             }
-            File.Move(receivedMetadata, MetadataPath(jobId));
+            File.Move(receivedMetadata, ItemPath<JobMetadata>(configuration.Path, jobId));
             logger.Debug($"Job [{jobId}] saved to job store [{configuration.Path}].");
         }
 
