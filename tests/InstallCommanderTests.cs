@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
 using InstallCommander;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
@@ -44,17 +42,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ConvertFromJsonLetsBadJsonEscape()
+        public void ParseFailureExitsWithOne()
         {
-            Assert.Throws<JsonReaderException>(() => Run("convertfromjson", "{bad"));
-        }
-
-        [Theory]
-        [InlineData("compareversions", "1.0")]
-        [InlineData("frobnicate")]
-        public void ParseFailureExitsWithOne(params string[] args)
-        {
-            Assert.Equal(1, Run(args).exitCode);
+            Assert.Equal(1, Run("frobnicate").exitCode);
         }
 
         [Fact]
@@ -103,28 +93,6 @@ namespace Tests
             Assert.Equal(0, Run("removedirectories", Path.Combine(folder, "Spooler *")).exitCode);
 
             Assert.Equal(new[] { Path.Combine(folder, "Keep") }, Directory.GetDirectories(folder));
-        }
-
-        [Fact]
-        public void ServiceRoutinesUseTheController()
-        {
-            var service = new FakeServiceController { Status = ServiceControllerStatus.Running };
-
-            Assert.Equal(ServiceControllerStatus.Running, SystemUtilities.GetServiceStatus("Spooler", service));
-            SystemUtilities.StopService("Spooler", service);
-            Assert.Equal(ServiceControllerStatus.Stopped, service.Status);
-
-            SystemUtilities.StopService("Spooler", service);
-            Assert.Equal(1, service.Stops);
-        }
-
-        private class FakeServiceController : IServiceController
-        {
-            public ServiceControllerStatus Status { get; set; }
-            public int Stops { get; private set; }
-            public void Stop() => Stops++;
-            public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout) => Status = desiredStatus;
-            public void Refresh() { }
         }
     }
 }

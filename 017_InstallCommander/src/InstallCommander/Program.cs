@@ -253,17 +253,17 @@ namespace InstallCommander
 
         private static int RunCompareVersions(CompareVersionsOptions opts)
         {
-            // Prints the comparison (below 0, 0 or above 0); this handler returns 0 whenever the
-            // call does not throw, and it does not catch exceptions.
-            Console.WriteLine(SystemUtilities.CompareVersions(opts.VersionPresent, opts.MinimalUpdateVersion));
+            // Whatever CompareVersions reports, it reports itself; this handler returns 0 whenever
+            // the call does not throw, and it does not catch exceptions.
+            SystemUtilities.CompareVersions(opts.VersionPresent, opts.MinimalUpdateVersion);
             return 0;
         }
 
         private static int RunCountPrinterQueues(CountPrinterQueuesOptions opts)
         {
-            // As with CompareVersions, the count is printed, 0 is returned whenever the call
-            // completes, and exceptions are not caught here.
-            Console.WriteLine(SystemUtilities.CountPrinterQueues(opts.PrinterName));
+            // As with CompareVersions, 0 is returned whenever the call completes, and exceptions
+            // are not caught here.
+            SystemUtilities.CountPrinterQueues(opts.PrinterName);
             return 0;
         }
 
@@ -360,8 +360,9 @@ namespace InstallCommander
         {
             try
             {
-                // The status is printed; an exception becomes 1.
-                Console.WriteLine(SystemUtilities.GetServiceStatus(options.ServiceName, null));
+                // Any status output comes from SystemUtilities.GetServiceStatus itself; this
+                // wrapper only turns an exception into 1.
+                SystemUtilities.GetServiceStatus(options.ServiceName, null);
                 return 0;
             }
             catch (Exception ex)

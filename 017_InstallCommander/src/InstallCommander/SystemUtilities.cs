@@ -48,13 +48,13 @@ namespace InstallCommander
         private static readonly TimeSpan serviceStopTimeout = TimeSpan.FromSeconds(30);
 
         /// <summary>
-        /// Reads the service's current status; a null controller means the real service.
+        /// Prints the service's current status; a null controller means the real service.
         /// </summary>
-        public static ServiceControllerStatus GetServiceStatus(string serviceName, IServiceController controller)
+        public static void GetServiceStatus(string serviceName, IServiceController controller)
         {
             controller = controller ?? new ServiceControllerWrapper(serviceName);
             controller.Refresh();
-            return controller.Status;
+            Console.WriteLine(controller.Status);
         }
 
         /// <summary>
@@ -79,11 +79,11 @@ namespace InstallCommander
         public static object ConvertFromJson(string json) => JsonConvert.DeserializeObject(json);
 
         /// <summary>
-        /// Compares the versions like CompareTo: below 0 when the present version is older than
-        /// the minimal update version, 0 when equal, above 0 when newer.
+        /// Prints the comparison of the versions like CompareTo: below 0 when the present version is
+        /// older than the minimal update version, 0 when equal, above 0 when newer.
         /// </summary>
-        public static int CompareVersions(string versionPresent, string minimalUpdateVersion) =>
-            new Version(versionPresent).CompareTo(new Version(minimalUpdateVersion));
+        public static void CompareVersions(string versionPresent, string minimalUpdateVersion) =>
+            Console.WriteLine(new Version(versionPresent).CompareTo(new Version(minimalUpdateVersion)));
 
         /// <summary>
         /// Prints each setting of the configuration file as key=value.
@@ -185,15 +185,15 @@ namespace InstallCommander
         }
 
         /// <summary>
-        /// Counts the printer queues whose name starts with the printer name (copies of a queue
-        /// get a suffix such as " (Copy 1)").
+        /// Prints the number of printer queues whose name starts with the printer name (copies of a
+        /// queue get a suffix such as " (Copy 1)").
         /// </summary>
-        public static int CountPrinterQueues(string printerName)
+        public static void CountPrinterQueues(string printerName)
         {
             using (var printers = new ManagementObjectSearcher("SELECT Name FROM Win32_Printer").Get())
             {
-                return printers.Cast<ManagementObject>().Count(printer =>
-                    ((string)printer["Name"]).StartsWith(printerName, StringComparison.OrdinalIgnoreCase));
+                Console.WriteLine(printers.Cast<ManagementObject>().Count(printer =>
+                    ((string)printer["Name"]).StartsWith(printerName, StringComparison.OrdinalIgnoreCase)));
             }
         }
 
