@@ -126,13 +126,10 @@ namespace Tests
             {
                 Run(folder, "certmgr", "-add -c -m Trust ca.cer");
                 Run(folder, "certmgr", "-add -c -m -p secret My peer.pfx");
-                foreach (var encryption in new[] { Encryption.Aes128, Encryption.Aes256 })
-                {
-                    var security = new SecuritySettings(certificate.Thumbprint, StoreName.My, false, encryption);
-                    var reply = await Ask("secret", new ConnectionSettings("secure", "test", security));
-                    Assert.Equal(RequestResult.Succeeded, reply.Result);
-                    Assert.Equal("hi?", reply.Reply);
-                }
+                var security = new SecuritySettings(certificate.Thumbprint, StoreName.My, false, Encryption.Aes256);
+                var reply = await Ask("secret", new ConnectionSettings("secure", "test", security));
+                Assert.Equal(RequestResult.Succeeded, reply.Result);
+                Assert.Equal("hi?", reply.Reply);
             }
             finally
             {

@@ -80,7 +80,7 @@ namespace Evnefen
                 if (++usage == 1)
                 {
                     container.Disposing += DropConnection;
-                    Connecting = TryConnect(); // Connect until success.
+                    Connecting = TryConnect(); // Connect until success or disconnect.
                 }
                 else
                 {

@@ -2,8 +2,9 @@
  * Spreads one logical client over several server addresses, with at most one member Client active
  * at a time. The constructor builds one Client per distinct address, optionally in shuffled order,
  * and gives each member this cluster's ConnectionLost as its loss callback. TryConnect walks the
- * members round-robin until one connects, records its index in activeClient and reports the new
- * address on a worker thread. Sends, requests and session lookups all go to the active member.
+ * members round-robin until one connects or the cluster is disconnected, records its index in
+ * activeClient and reports the new address on a worker thread. Sends, requests and session lookups
+ * all go to the active member.
  * connectionLock and the Connecting task from ClientBase keep a second reconnection search from
  * starting while one is already running.
  */

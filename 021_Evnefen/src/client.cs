@@ -43,6 +43,8 @@ namespace Evnefen
         {
             Peer.logger.Debug($"{this.name} is trying to connect to [{this.ServerAddress}].");
             ClientSession newSession = null;
+            // DropConnection puts a new source in place at once, so this attempt tests the one it started with.
+            Task disconnected = this.disconnecting.Task;
             try
             {
                 bool stopReconnecting = false;
@@ -68,14 +70,14 @@ namespace Evnefen
 
                     Task winner = await Task.WhenAny(
                         newSession.IsReady,
-                        this.disconnecting.Task,
+                        disconnected,
                         Task.Delay(this.Settings.ConnectionAttemptTimeout)).ConfigureAwait(false);
 
                     if (winner == newSession.IsReady && newSession.IsReady.Result)
                     {
                         lock (this.connectionLock)
                         {
-                            if (!this.disconnecting.Task.IsCompleted)
+                            if (!disconnected.IsCompleted)
                             {
                                 this.Session = newSession;
                                 this.Connected();
@@ -102,9 +104,9 @@ namespace Evnefen
                     newSession.Kill("Connection attempt timed out.");
                     stopReconnecting = newSession.StopReconnecting;
                 }
-                while (this.keepAlive && !this.disconnecting.Task.IsCompleted && !stopReconnecting);
+                while (this.keepAlive && !disconnected.IsCompleted && !stopReconnecting);
 
-                Peer.logger.Info($"{name} {(disconnecting.Task.IsCompleted ? "stopped trying to" : "could not")} connect " +
+                Peer.logger.Info($"{name} {(disconnected.IsCompleted ? "stopped trying to" : "could not")} connect " +
                     $"to [{ServerAddress}].");
             }
             catch (Exception exception)
