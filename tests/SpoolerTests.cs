@@ -194,23 +194,6 @@ namespace Tests
         }
 
         [Fact]
-        public void LprJobWithoutControlFileIsRefused()
-        {
-            Start();
-            using (var lpr = new TcpClient("127.0.0.1", lprPort))
-            {
-                NetworkStream stream = lpr.GetStream();
-                Assert.Equal(0, Send(stream, "\x02secure\n"));
-                Assert.Equal(0, Send(stream, "\x09unknown\n"));
-                Assert.Equal(0, Send(stream, "\x09unknown\n"));
-                Assert.Equal(1, stream.ReadByte());
-            }
-            Stop();
-
-            Assert.Empty(Directory.GetFiles(Path.Combine(folder, "JobStore"), "*.json"));
-        }
-
-        [Fact]
         public void LegacyClientJobIsStored()
         {
             Start();

@@ -17,14 +17,5 @@ namespace Contracts
         public NetworkEntryType Type;
 
         public Dictionary<string, string> Attributes;
-
-        public NetworkEntry(string id, string name, string[] ips, NetworkEntryType type, Dictionary<string, string> attributes)
-        {
-            Id = id;
-            Name = name;
-            Ips = ips;
-            Type = type;
-            Attributes = attributes;
-        }
     }
 }

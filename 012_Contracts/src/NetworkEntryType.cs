@@ -4,8 +4,6 @@ namespace Contracts
     {
         NrgGroup,
         DefaultFlexiSpooler,
-        System,
-        Api,
-        LocationService
+        System
     }
 }

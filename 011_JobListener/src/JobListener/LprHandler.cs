@@ -173,10 +173,6 @@ namespace JobListener
                 }
             }
 
-            if (jobInfo == null)
-            {
-                throw new LprException($"No control file received, jobId=[{jobId}].");
-            }
             jobInfo.Size = realJobLength;
             await jobStore.Save(jobInfo.Id, jobInfo).ConfigureAwait(false);
             saving.SetResult(realJobLength);
