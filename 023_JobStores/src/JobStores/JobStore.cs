@@ -13,8 +13,8 @@ using static Contracts.JobSuffixes;
 namespace JobStores
 {
     /// <summary>
-    ///     Receives a job's data into the receiving folder; a saved job is moved into the job store folder as
-    ///     <c>&lt;jobId&gt;</c> with the JobData suffix, beside its JobInfo as JSON.
+    ///     Receives a job's data into the job store folder as <c>&lt;jobId&gt;</c> with the JobData suffix; on save its
+    ///     JobInfo is written as JSON in the receiving folder and moved beside it.
     /// </summary>
     public class JobStore : IJobStore
     {
@@ -38,18 +38,12 @@ namespace JobStores
 
         public Stream Create(Guid jobId)
         {
-            return new FileStream(ItemPath<JobData>(ReceivingPath, jobId), FileMode.Create, FileAccess.Write, FileShare.Read,
+            return new FileStream(ItemPath<JobData>(configuration.Path, jobId), FileMode.Create, FileAccess.Write, FileShare.Read,
                 configuration.BufferSize, FileOptions.Asynchronous);
         }
 
         public async Task Save(Guid jobId, JobInfo jobInfo)
         {
-            string receivedData = ItemPath<JobData>(ReceivingPath, jobId);
-            if (File.Exists(receivedData))
-            {
-                File.Move(receivedData, ItemPath<JobData>(configuration.Path, jobId));
-            }
-
             // The JobInfo is written in the receiving folder and then moved: a job is stored once its JobInfo is there.
             string receivedMetadata = ItemPath<JobMetadata>(ReceivingPath, jobId);
             using (var writer = new StreamWriter(receivedMetadata))
