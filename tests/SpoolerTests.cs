@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -150,6 +151,23 @@ namespace Tests
             restarted.Install(new ConfigurationInstaller());
             Assert.Equal(spoolerId, restarted.Resolve<IReceiveConfiguration>().SpoolerId);
             Assert.Equal("DOMAIN\\user", restarted.Resolve<IReceiveConfiguration>().Username);
+            Assert.False(container.Resolve<IHttpConfiguration>().IgnoreCertificateChainError);
+            Assert.Equal(SecurityProtocolType.Tls12, container.Resolve<IHttpConfiguration>().HttpSecurityProtocols);
+            Assert.Empty(new ConfigurationProvider().GetRedactedConfiguration());
+        }
+
+        [Fact]
+        public void LocationUpdateMakesTheCurrentSystemEntryTheCurrentLocation()
+        {
+            File.WriteAllText("spooler.config", "{}");
+            File.WriteAllText("locations.config", "{ \"Locations\": { \"\": { \"Addresses\": [] } }, \"CurrentLocationId\": \"\" }");
+            var container = new WindsorContainer();
+            container.Install(new ConfigurationInstaller());
+            var locations = container.Resolve<ILocationConfiguration>();
+
+            locations.Update(new List<NetworkEntry> { new NetworkEntry { Id = "dhcp", Type = NetworkEntryType.System, Ips = new string[0], Attributes = new Dictionary<string, string> { ["current"] = "true" } } });
+
+            Assert.Equal(Guid.Empty.ToString(), locations.Current.Id);
         }
 
         [Fact]

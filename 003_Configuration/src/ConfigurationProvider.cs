@@ -101,7 +101,7 @@ namespace Configuration
         public Dictionary<string, string> GetRedactedConfiguration()
         {
             var result = new Dictionary<string, string>(
-                RemoteConfiguration,
+                RemoteConfiguration ?? new Dictionary<string, string>(),
                 StringComparer.OrdinalIgnoreCase);
 
             result.Remove("ReplicationSharedFolderCredentials");
@@ -276,20 +276,23 @@ namespace Configuration
 
                 RemoteConfiguration = remoteConfigurationFeed;
 
-                foreach (var remoteValueKeyPair in RemoteConfiguration)
+                lock (((System.Collections.IDictionary)Configuration).SyncRoot)
                 {
-                    if (Configuration.ContainsKey(remoteValueKeyPair.Key))
+                    foreach (var remoteValueKeyPair in RemoteConfiguration)
                     {
-                        if ((string)Configuration[remoteValueKeyPair.Key].Remote != remoteValueKeyPair.Value)
+                        if (Configuration.ContainsKey(remoteValueKeyPair.Key))
+                        {
+                            if ((string)Configuration[remoteValueKeyPair.Key].Remote != remoteValueKeyPair.Value)
+                            {
+                                differencesFound.Add(remoteValueKeyPair.Key);
+                                Configuration[remoteValueKeyPair.Key].Remote = remoteValueKeyPair.Value;
+                            }
+                        }
+                        else
                         {
                             differencesFound.Add(remoteValueKeyPair.Key);
-                            Configuration[remoteValueKeyPair.Key].Remote = remoteValueKeyPair.Value;
+                            Configuration[remoteValueKeyPair.Key] = new ConfigurationValue { Remote = remoteValueKeyPair.Value };
                         }
-                    }
-                    else
-                    {
-                        differencesFound.Add(remoteValueKeyPair.Key);
-                        Configuration[remoteValueKeyPair.Key] = new ConfigurationValue { Remote = remoteValueKeyPair.Value };
                     }
                 }
 

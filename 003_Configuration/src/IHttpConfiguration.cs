@@ -18,10 +18,10 @@ namespace Configuration
 		[ConfigurationKey(Key = "SecureHttp", DefaultValue = true, IsOverridable = true)]
 		bool Secure { get; }
 
-		[ConfigurationKey(Key = "fspHttpsSecurityProtocols", DefaultValue = "Ssl3, Tls, Tls11, Tls12", IsOverridable = true)]
+		[ConfigurationKey(Key = "fspHttpsSecurityProtocols", DefaultValue = "Tls12", IsOverridable = true)]
 		SecurityProtocolType HttpSecurityProtocols { get; }
 
-		[ConfigurationKey(DefaultValue = true, IsOverridable = true)]
+		[ConfigurationKey(DefaultValue = false, IsOverridable = true)]
 		bool IgnoreCertificateChainError { get; }
 	}
 }

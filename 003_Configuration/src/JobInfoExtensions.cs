@@ -39,10 +39,12 @@ namespace Configuration
                 }
 
                 var i = 0;
+                var delimiters = Regex.Matches(jobInfo.Title, configuration.UserNameDelimiterInJobTitle);
+                var userNameStart = configuration.UserNameIndexInJobTitle == 0 ? 0 : delimiters[configuration.UserNameIndexInJobTitle - 1].Index + delimiters[configuration.UserNameIndexInJobTitle - 1].Length;
                 var newJobTitle = Regex.Replace(
                     jobInfo
                         .Title
-                        .Replace(jobInfo.SafeQUserName, ""),
+                        .Remove(userNameStart, jobInfo.SafeQUserName.Length),
                     configuration.UserNameDelimiterInJobTitle,
                     delimiter => {
                         if (configuration.RemoveDelimiterAfterParsedUsername) {

@@ -106,9 +106,10 @@ namespace Configuration
 				Locations.Add(item.Id, item);
 			}
 			NetworkEntry networkEntry = networkEntries.FirstOrDefault((NetworkEntry l) => l.Attributes.ContainsKey("current"));
-			if (networkEntry != null && networkEntry.Id != CurrentLocationId)
+			string locationId = (networkEntry == null) ? null : Location.FromNetworkEntry(networkEntry).Id;
+			if (locationId != null && locationId != CurrentLocationId)
 			{
-				CurrentLocationId = networkEntry.Id;
+				CurrentLocationId = locationId;
 				Locations.Remove("");
 			}
 			Save();

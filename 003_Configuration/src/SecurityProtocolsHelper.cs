@@ -34,7 +34,7 @@ namespace Configuration
 				select new { s = s };
 			if (!enumerable.Any())
 			{
-				result = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+				result = SecurityProtocolType.Tls12;
 				logger.Warn($"Security protocols value [{value}] not match any of security protocols, using [{result}].");
 				return result;
 			}
