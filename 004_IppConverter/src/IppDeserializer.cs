@@ -43,7 +43,13 @@ namespace Ipp.Converter
         private static async Task ParseHeader(Stream stream, IppMessage message, bool isServerResponse)
         {
             byte[] b = new byte[8];
-            CheckMessageHeaderLength(await stream.ReadAsync(b, 0, 8).ConfigureAwait(false));
+            int read = 0, count;
+            while (read < 8 && (count = await stream.ReadAsync(b, read, 8 - read).ConfigureAwait(false)) > 0)
+            {
+                read += count;
+            }
+
+            CheckMessageHeaderLength(read);
 
             message.VersionMajor = b[0];
             message.VersionMinor = b[1];

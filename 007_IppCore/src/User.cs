@@ -20,7 +20,7 @@ namespace Ipp.Core
 
         public override int GetHashCode()
         {
-            return Username.GetHashCode() * 13 + Password.GetHashCode() * 29;
+            return (Username?.GetHashCode() ?? 0) * 13 + (Password?.GetHashCode() ?? 0) * 29;
         }
     }
 }

@@ -190,8 +190,8 @@ namespace Ipp.Core.Printers.Attributes {
                 throw new ArgumentException("Array does not have 9 bytes to parse IPP resolution");
             }
             return new Resolution {
-                CrossFeed = EndianParser.ParseInt32BigEndian(array, 0),
-                Feed = EndianParser.ParseInt32BigEndian(array, 4),
+                Feed = EndianParser.ParseInt32BigEndian(array, 0),
+                CrossFeed = EndianParser.ParseInt32BigEndian(array, 4),
                 Metric = GetMetric(array[8])
             };
         }
@@ -500,11 +500,11 @@ namespace Ipp.Core.Jobs.Enums {
     /// </summary>
     public static class JobStateReasons {
         public static readonly String None = "none";
-        public static readonly String JobIncoming = "job-incomming";
+        public static readonly String JobIncoming = "job-incoming";
         public static readonly String JobDataInsufficient = "job-data-insufficient";
-        public static readonly String DocumentAccessError = "document-acces-error";
+        public static readonly String DocumentAccessError = "document-access-error";
         public static readonly String DocumentFormatError = "document-format-error";
-        public static readonly String SubmissionInterrupted = "submission-interupted";
+        public static readonly String SubmissionInterrupted = "submission-interrupted";
         public static readonly String JobOutgoing = "job-outgoing";
         public static readonly String JobHoldUntilSpecified = "job-hold-until-specified";
         public static readonly String QueuedInDevice = "queued-in-device";

@@ -23,7 +23,7 @@ namespace Ipp.Core.Printers.Attributes
 
     private static int InchToIppSize(double inches)
     {
-      return (int)(inches * 2540);
+      return (int)System.Math.Round(inches * 2540, System.MidpointRounding.AwayFromZero);
     }
 
     // Paper sizes accepted http://www.pwg.org/chartering/20110921-pwg-8/pwg-8-media.xlsx
