@@ -53,7 +53,7 @@ namespace JobModifier
             var position = 0;
             var outputBuffers = new List<byte[]>();
 
-            while (position < buffer.Length && headerModificationGroups.Any())
+            while (position < buffer.Length && headerModificationGroups.Any() && !stopModifications)
             {
                 var endOfLinePosition = Array.IndexOf(buffer, (byte)'\n', position);
                 if (endOfLinePosition == -1)

@@ -76,9 +76,10 @@ namespace JobModifier
 			var processPath =
 				Path.Combine(assemblyPath, $"HcpRenderProcess.exe");
 			// The renderer receives the job id, the temp directory and the printer vendor,
-			// separated by spaces, rather than full file paths.
+			// separated by spaces, rather than full file paths. The directory is quoted because it
+			// may contain spaces.
 			await RunExternalProcessAsync(processPath,
-				$"{this.jobId} {tempStorePath} {request.Printer.Vendor}").ConfigureAwait(false);
+				$"{this.jobId} {JobModifierLibrenderer.QuoteArgument(tempStorePath)} {request.Printer.Vendor}").ConfigureAwait(false);
 			using (var jobOutStream = File.Open(tempStoreJobOutPath, FileMode.Open))
 			{
 				// The base modification reads the rendered output file instead of the stream
@@ -135,8 +136,8 @@ namespace JobModifier
 			}
 			catch (IOException ex)
 			{
-				// An IOException is only logged at trace level and is not rethrown.
-				logger.Trace($"Job [{this.jobId}] modification failed [{ex.Message}].");
+				logger.Error(ex, $"Job [{this.jobId}] modification failed [{ex.Message}].");
+				throw;
 			}
 		}
 

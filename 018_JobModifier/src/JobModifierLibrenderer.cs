@@ -60,8 +60,8 @@ namespace JobModifier
             }
             catch (IOException e)
             {
-                // Only an IOException is absorbed here; the rendered file is still opened below.
-                logger.Trace($"Job [{jobId}] modification failed [{e.Message}].");
+                logger.Error(e, $"Job [{jobId}] modification failed [{e.Message}].");
+                throw;
             }
             using (FileStream sourceStream = File.Open(renderedJobPath, FileMode.Open))
             {
@@ -70,7 +70,7 @@ namespace JobModifier
             }
         }
 
-        private static string QuoteArgument(string value)
+        internal static string QuoteArgument(string value)
         {
             var escaped = (value ?? "").Replace("\"", "\\\"");
             // Doubling a trailing backslash keeps it from escaping the closing quote, so C:\out\

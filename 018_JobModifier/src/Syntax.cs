@@ -10,6 +10,9 @@ namespace JobModifier
         Integer,
         Keyword,
         Enum,
-        OneSetOf
+        OneSetOf,
+        String,
+        MapAttr,
+        Dynamic
     }
 }
