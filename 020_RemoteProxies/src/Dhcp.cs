@@ -55,6 +55,10 @@ namespace RemoteProxies
                 logger.Trace(exception, $"Error occured when registering for watching DHCP changes on interface {interfaceId}.");
                 return false;
             }
+            finally
+            {
+                DhcpNative.FreeIfNotNull(option9Parameters.Params);
+            }
         }
 
         private static DhcpNative.ParametersArray GetOption9Parameters()
@@ -120,7 +124,7 @@ namespace RemoteProxies
         {
             try
             {
-                return DhcpNative.DhcpDeRegisterParamChange(1, IntPtr.Zero, ref handle) == DhcpNative.Success;
+                return DhcpNative.DhcpDeRegisterParamChange(1, IntPtr.Zero, handle) == DhcpNative.Success;
             }
             catch (Exception exception)
             {

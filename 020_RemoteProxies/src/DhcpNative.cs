@@ -80,7 +80,7 @@ namespace RemoteProxies
         public static extern uint DhcpDeRegisterParamChange(
             uint Flags,
             IntPtr Reserved,
-            ref IntPtr handle);
+            IntPtr handle);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern uint WaitForSingleObject(

@@ -35,11 +35,12 @@ namespace RemoteProxies
             }
 
             var oldClients = this.clients;
+            var currentHost = this.Address?.Host;
             this.clients = addresses
                                 .Select(a => oldClients.FirstOrDefault(c => c.Address.Host == a) ?? this.createClient(a))
                                 .OrderBy(x => this.random.Next())
                                 .ToList();
-            var current = this.clients.FirstOrDefault(c => c.Address.Host == this.Address?.Host);
+            var current = this.clients.FirstOrDefault(c => c.Address.Host == currentHost);
             this.currentClientIndex = current != null ? this.clients.IndexOf(current) : -1;
         }
 
@@ -76,7 +77,7 @@ namespace RemoteProxies
             while (!this.disconnect.Task.IsCompleted)
             {
                 var availabilityTimeout = TimeSpan.FromTicks(this.configuration.ConnectionLostTimeout.Ticks / 2);
-                for (var index = 0; index < this.clients.Count; ++index)
+                for (var index = 0; !this.disconnect.Task.IsCompleted && index < this.clients.Count; ++index)
                 {
                     if (await this.clients[index].CheckAvailability(availabilityTimeout)
                                   .Before(this.disconnect.Task, true)

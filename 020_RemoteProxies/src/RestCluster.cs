@@ -63,8 +63,7 @@ namespace RemoteProxies
 
             TReply reply = default(TReply);
 
-            if (response.StatusCode == HttpStatusCode.OK ||
-                response.ResponseStatus != ResponseStatus.Error)
+            if (response.StatusCode == HttpStatusCode.OK)
             {
                 reply = typeof(TReply) == typeof(string) ? (TReply)(object)response.Content : JsonConvert.DeserializeObject<TReply>(response.Content);
             }
@@ -138,7 +137,7 @@ namespace RemoteProxies
             logger.Trace(
                 $"Requesting {request.Resource} with body {request.Parameters.FirstOrDefault(p => p.Type == ParameterType.RequestBody)}");
 
-            var response = await client.ExecuteTaskAsync<IRestResponse>(request).ConfigureAwait(false);
+            var response = await client.ExecuteTaskAsync(request).ConfigureAwait(false);
 
             logger.Trace(
                 $"Response for request {request.Resource} was [{response.StatusCode}:{response.Content}]");
@@ -148,6 +147,11 @@ namespace RemoteProxies
 
         public void DownloadFile(string resource, string path, Dictionary<string, string> headers = null)
         {
+            if (client == null)
+            {
+                client = CreateRestClient(locationConfiguration.Current.Addresses.First());
+            }
+
             var request = new RestRequest(resource, Method.GET);
 
             if (headers != null)

@@ -28,17 +28,23 @@ namespace RemoteProxies
         public async Task<List<Device>> GetDevices()
         {
             await deviceCacheLock.WaitAsync().ConfigureAwait(false);
-            if (DateTime.Now - devicesLastLoaded >= devicesExpiry)
+            try
             {
-                logger.Debug("Devices cache has expired, getting new Devices from the server.");
-                var loadedDevices = await getDevices().ConfigureAwait(false);
-                if (loadedDevices != null)
+                if (DateTime.Now - devicesLastLoaded >= devicesExpiry)
                 {
-                    devices = loadedDevices;
-                    devicesLastLoaded = DateTime.Now;
+                    logger.Debug("Devices cache has expired, getting new Devices from the server.");
+                    var loadedDevices = await getDevices().ConfigureAwait(false);
+                    if (loadedDevices != null)
+                    {
+                        devices = loadedDevices;
+                        devicesLastLoaded = DateTime.Now;
+                    }
                 }
             }
-            deviceCacheLock.Release();
+            finally
+            {
+                deviceCacheLock.Release();
+            }
             return devices;
         }
     }

@@ -88,7 +88,7 @@ namespace RemoteProxies
             else
             {
                 this.discoveryServices = discoveryServices;
-                this.stopDiscovery?.SetResult(true);
+                this.stopDiscovery?.TrySetResult(true);
                 var endpoints = this.FindServerAddresses(this.discoveryServices).Result;
                 if (!endpoints.Any())
                 {
@@ -143,8 +143,8 @@ namespace RemoteProxies
             }
             finally
             {
-                semaphore.Release();
                 this.stopDiscovery = null;
+                semaphore.Release();
             }
 
             this.logger.Debug("Discovered locations: " + string.Join(", ", networkEntries.Select(x => x.Name)) + " ");
@@ -202,7 +202,7 @@ namespace RemoteProxies
             this.network.NetworkAddressChanged -= this.NetworkAddressChanged;
             this.dhcp.DhcpChanged -= this.DhcpChanged;
 
-            this.stopDiscovery?.SetResult(true);
+            this.stopDiscovery?.TrySetResult(true);
             this.activeAdapters.ForEach(a => this.dhcp.StopListeningForDhcpChanges(a));
         }
     }

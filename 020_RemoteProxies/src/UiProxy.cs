@@ -1,6 +1,7 @@
 namespace RemoteProxies
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Threading;
     using System.Threading.Tasks;
@@ -24,7 +25,7 @@ namespace RemoteProxies
 
         public ManualResetEventSlim UiHasConnected { get; private set; }
 
-        private readonly Dictionary<string, string> safeQDomainUserNameMap = new Dictionary<string, string>();
+        private readonly ConcurrentDictionary<string, string> safeQDomainUserNameMap = new ConcurrentDictionary<string, string>();
 
         public UiProxy(IConfiguration configuration, IEvnefen evnefen, IDesktopInterfaceTracker connectedDesktopInterfaces)
         {
