@@ -64,6 +64,7 @@ namespace JobListener
             lprListener = InitializeListener(receiveConfiguration.Port, lpr, receiveConfiguration.ListeningForJobsOnAddress);
             bool lprEnabled = lprListener != null;
 
+            legacyClientListener = null;
             if (receiveConfiguration.LegacyClientEnabled)
             {
                 legacyClientListener = InitializeListener(receiveConfiguration.LegacyClientPort, legacyClient, receiveConfiguration.ListeningForJobsOnAddress);

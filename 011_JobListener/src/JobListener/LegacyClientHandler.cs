@@ -215,9 +215,12 @@ namespace JobListener
             int size = int.Parse(dataSize);
             if (size == 0)
             {
+                // The decompression stream ends with its job; it leaves the job data open.
+                zip?.Dispose();
+                zip = null;
                 await jobStore.Save(jobInfo.Id, jobInfo).ConfigureAwait(false);
                 logger.Debug($"Saving data file to job store finished successfully, jobId=[{jobInfo.Id}], senderAddress=[{jobInfo.SenderAddress}], size=[{jobInfo.Size}], jobStatus=[saved].");
-                job.Data.Dispose();
+                job?.Data.Dispose();
                 job = null;
                 return;
             }
@@ -231,7 +234,7 @@ namespace JobListener
                 job = new Job(jobInfo, jobStore.Create(jobInfo.Id));
                 if (compression)
                 {
-                    zip = new ZlibStream(job.Data, CompressionMode.Decompress);
+                    zip = new ZlibStream(job.Data, CompressionMode.Decompress, true);
                 }
                 initializing.SetResult(jobInfo);
             }

@@ -272,7 +272,7 @@ namespace JobListener
                     {
                         readBytes--;
                     }
-                    writing = storageStream.WriteAsync(buffers[activeBuffer], 0, readBytes).ContinueWith(t => storageStream.FlushAsync()).Unwrap();
+                    writing = storageStream.WriteAsync(buffers[activeBuffer], 0, readBytes).ContinueWith(t => t.IsFaulted ? t : storageStream.FlushAsync()).Unwrap();
                     totalBytes += readBytes;
                     activeBuffer ^= 1;
                 }
