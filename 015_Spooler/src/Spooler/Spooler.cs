@@ -162,9 +162,14 @@ namespace Spooler {
       var stoppingService = this.service.Stop(surrogateNotifier);
       _ = Task
         .Run(async () => {
-          await stoppingService.ConfigureAwait(false);
-          logger.Debug("Remaining job printing and deleting finished.");
-          finishingRequestHandling.SetCompleted(true);
+          try {
+            await stoppingService.ConfigureAwait(false);
+            logger.Debug("Remaining job printing and deleting finished.");
+            finishingRequestHandling.SetCompleted(true);
+          } catch (Exception e) {
+            logger.Error(e, $"[{this.version}] Remaining job printing and deleting failed.");
+            finishingRequestHandling.SetCompleted(false);
+          }
         });
       return userNameCache;
     }
@@ -178,10 +183,18 @@ namespace Spooler {
       // Following task finishes receiving jobs without blocking the caller.
       _ = Task
         .Run(async () => {
-          await receiverStopped.ConfigureAwait(false);
-          Dispose();
-          logger.Debug($"[{this.version}] Remaining job receiving finished, all dependencies disposed.");
-          stopping.SetCompleted(true);
+          try {
+            try {
+              await receiverStopped.ConfigureAwait(false);
+            } finally {
+              Dispose();
+            }
+            logger.Debug($"[{this.version}] Remaining job receiving finished, all dependencies disposed.");
+            stopping.SetCompleted(true);
+          } catch (Exception e) {
+            logger.Error(e, $"[{this.version}] Remaining job receiving or disposing failed.");
+            stopping.SetCompleted(false);
+          }
         });
     }
 

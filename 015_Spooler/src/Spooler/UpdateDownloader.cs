@@ -89,7 +89,7 @@ namespace Spooler
       {
          lock (registrationLock)
          {
-            if (registration == null || (registration.IsCompleted && !registration.Result))
+            if (registration == null || registration.IsFaulted || (registration.IsCompleted && !registration.Result))
             {
                logger.Debug("Spooler updater not registered ... registering.");
 
@@ -105,7 +105,7 @@ namespace Spooler
       {
          lock (authorizationLock)
          {
-            if (authorization == null || (authorization.IsCompleted && !authorization.Result))
+            if (authorization == null || authorization.IsFaulted || (authorization.IsCompleted && !authorization.Result))
             {
                logger.Debug("Spooler updater not authorized ... authorizing.");
 
@@ -120,8 +120,15 @@ namespace Spooler
       {
          logger.Debug("Starting update verification.");
 
-         if (updateManifest.UpdateStatus != UpdateStatus.Updating && await CheckForUpdate().ConfigureAwait(false) && await GetUpdate().ConfigureAwait(false))
-            Update();
+         try
+         {
+            if (updateManifest.UpdateStatus != UpdateStatus.Updating && await CheckForUpdate().ConfigureAwait(false) && await GetUpdate().ConfigureAwait(false))
+               Update();
+         }
+         catch (Exception e)
+         {
+            logger.Error(e, "Failed to verify update, will retry in the next heartbeat interval.");
+         }
 
          heartBeatTimer?.Change(GetNextTick(), Timeout.InfiniteTimeSpan);
       }

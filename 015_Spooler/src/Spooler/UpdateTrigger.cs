@@ -89,6 +89,8 @@ public class UpdateTrigger : IDisposable
 
    public void Dispose()
    {
+      updaterConfiguration.ConfigurationChanged -= ConfigurationChanged;
+
       fileTrigger?.Dispose();
       fileTrigger = null;
 
