@@ -9,6 +9,7 @@ internal class Program
 {
     private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
     private const int delayForStatusCheck = 1000;
+    private const int maxStatusChecks = 120;
 
     static void Main(string[] args)
     {
@@ -39,8 +40,13 @@ internal class Program
     private static void StopSpooler(ServiceController fspService)
     {
         fspService.Stop();
+        int statusChecks = 0;
         while (fspService.Status != ServiceControllerStatus.Stopped)
         {
+            if (++statusChecks > maxStatusChecks)
+            {
+                throw new System.TimeoutException($"FlexiSpooler service did not reach status {ServiceControllerStatus.Stopped}, its status is {fspService.Status}.");
+            }
             Thread.Sleep(delayForStatusCheck);
             fspService.Refresh();
             logger.Debug($"FlexiSpooler service status = {fspService.Status}");
@@ -50,8 +56,13 @@ internal class Program
     private static void StartSpooler(ServiceController fspService)
     {
         fspService.Start();
+        int statusChecks = 0;
         while (fspService.Status != ServiceControllerStatus.Running)
         {
+            if (++statusChecks > maxStatusChecks)
+            {
+                throw new System.TimeoutException($"FlexiSpooler service did not reach status {ServiceControllerStatus.Running}, its status is {fspService.Status}.");
+            }
             Thread.Sleep(delayForStatusCheck);
             fspService.Refresh();
             logger.Debug($"FlexiSpooler service status = {fspService.Status}");
