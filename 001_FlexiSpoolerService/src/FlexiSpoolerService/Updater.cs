@@ -53,7 +53,10 @@ namespace FlexiSpoolerService
                 versions.Remove(latestSpoolerVersion);
 
                 bool success = spooler.Initialize() && spooler.Start(string.Format(uiPath, latestSpoolerVersion), null);
-                spooler.RunJobRecovery();
+                if (success)
+                {
+                    spooler.RunJobRecovery();
+                }
 
                 return success;
             }
@@ -104,9 +107,9 @@ namespace FlexiSpoolerService
 
         public void Stop()
         {
-            string name = spooler.Domain.FriendlyName;
+            string name = spooler?.Domain.FriendlyName;
 
-            if (!isRunning)
+            if (!isRunning || spooler == null)
             {
                 logger.Info($"[{name}] Service is not running anymore. No need to stop it.");
                 return;
