@@ -77,7 +77,7 @@ namespace Tests
             }
         }
 
-        private IHttpServer Start(bool secure, string certificateId = null)
+        private IHttpServer Start(bool secure, string certificateId = null, bool started = true)
         {
             var values = new Hashtable(StringComparer.OrdinalIgnoreCase)
             {
@@ -92,7 +92,7 @@ namespace Tests
             container.Register(Component.For<ISecurityConfiguration>().Instance(adapters.GetAdapter<ISecurityConfiguration>(values)).Named("security"));
             container.Install(new HttpServerInstaller());
             var server = container.Resolve<IHttpServer>();
-            Assert.True(server.Start());
+            Assert.Equal(started, server.Start());
             return server;
         }
 
@@ -108,6 +108,12 @@ namespace Tests
 
             Assert.Equal("404", Run("curl", $"-s -o /dev/null -w %{{http_code}} --cacert {folder}/cert.pem https://127.0.0.1:{port}/"));
             await server.Stop();
+        }
+
+        [Fact]
+        public void ReportsAFailedStartWhenTheCertificateIsNotInTheStore()
+        {
+            Start(true, "CN=nowhere", false);
         }
 
         public class HeldController : ApiController

@@ -133,19 +133,19 @@ namespace HttpServer
             this.stopSignal = new TaskCompletionSource<bool>();
             StartOptions startOptions = new StartOptions();
             var protocol = "http";
-            if (this.httpConfiguration.Secure)
-            {
-                this.BindCertificate();
-                protocol = "https";
-            }
-
-            var listeningOnAddress = httpConfiguration.ListeningOnAddress == "0.0.0.0"
-                ? "+"
-                : httpConfiguration.ListeningOnAddress;
-            string baseAddress = $"{protocol}://{listeningOnAddress}:{this.httpConfiguration.SpoolerPort}";
-            startOptions.Urls.Add(baseAddress);
             try
             {
+                if (this.httpConfiguration.Secure)
+                {
+                    this.BindCertificate();
+                    protocol = "https";
+                }
+
+                var listeningOnAddress = httpConfiguration.ListeningOnAddress == "0.0.0.0"
+                    ? "+"
+                    : httpConfiguration.ListeningOnAddress;
+                string baseAddress = $"{protocol}://{listeningOnAddress}:{this.httpConfiguration.SpoolerPort}";
+                startOptions.Urls.Add(baseAddress);
                 this.CreateConfiguration();
                 this.webApplication = WebApp.Start(startOptions, this.StartUp);
                 logger.Info($"HTTP server is listening on [{baseAddress}].");
