@@ -260,7 +260,7 @@ namespace HttpServer
         {
             logger.Info("Stopping HTTP server.");
             // stop receiving new requests
-            stopSignal.SetResult(true);
+            stopSignal.TrySetResult(true);
             // wait for the remaining requests to complete
             logger.Debug("Waiting for incoming requests to finish.");
             await Task.WhenAll(httpProcessing.Keys).ConfigureAwait(false);
