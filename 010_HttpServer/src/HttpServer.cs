@@ -229,6 +229,7 @@ namespace HttpServer
                 catch (Exception e)
                 {
                     logger.Error(e, $"Error during work on http request.");
+                    context.Response.StatusCode = 500;
                 }
                 finally
                 {
