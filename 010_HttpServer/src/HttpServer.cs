@@ -133,19 +133,19 @@ namespace HttpServer
             this.stopSignal = new TaskCompletionSource<bool>();
             StartOptions startOptions = new StartOptions();
             var protocol = "http";
-            if (this.httpConfiguration.Secure)
-            {
-                this.BindCertificate();
-                protocol = "https";
-            }
-
-            var listeningOnAddress = httpConfiguration.ListeningOnAddress == "0.0.0.0"
-                ? "+"
-                : httpConfiguration.ListeningOnAddress;
-            string baseAddress = $"{protocol}://{listeningOnAddress}:{this.httpConfiguration.SpoolerPort}";
-            startOptions.Urls.Add(baseAddress);
             try
             {
+                if (this.httpConfiguration.Secure)
+                {
+                    this.BindCertificate();
+                    protocol = "https";
+                }
+
+                var listeningOnAddress = httpConfiguration.ListeningOnAddress == "0.0.0.0"
+                    ? "+"
+                    : httpConfiguration.ListeningOnAddress;
+                string baseAddress = $"{protocol}://{listeningOnAddress}:{this.httpConfiguration.SpoolerPort}";
+                startOptions.Urls.Add(baseAddress);
                 this.CreateConfiguration();
                 this.webApplication = WebApp.Start(startOptions, this.StartUp);
                 logger.Info($"HTTP server is listening on [{baseAddress}].");
@@ -229,6 +229,7 @@ namespace HttpServer
                 catch (Exception e)
                 {
                     logger.Error(e, $"Error during work on http request.");
+                    context.Response.StatusCode = 500;
                 }
                 finally
                 {
@@ -260,7 +261,7 @@ namespace HttpServer
         {
             logger.Info("Stopping HTTP server.");
             // stop receiving new requests
-            stopSignal.SetResult(true);
+            stopSignal.TrySetResult(true);
             // wait for the remaining requests to complete
             logger.Debug("Waiting for incoming requests to finish.");
             await Task.WhenAll(httpProcessing.Keys).ConfigureAwait(false);
