@@ -8,6 +8,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Evnefen;
+using NLog;
+using NLog.Targets;
 using Xunit;
 
 namespace Tests
@@ -83,6 +85,40 @@ namespace Tests
             Assert.Contains("no handler found for address [nobody]", failed.Error);
         }
 
+        /// <summary>
+        /// A request given up on, once while waiting for its reply and once while it is still being sent,
+        /// leaves no pending entry: its late reply is answered as one to an unknown request.
+        /// </summary>
+        [Fact]
+        public async Task RequestGivenUpOnLeavesNoPendingEntry()
+        {
+            var address = FreeAddress();
+            var replying = new TaskCompletionSource<bool>();
+            evnefen.Services.Register<string, string>("late", async text => { await replying.Task; return "late"; });
+            var server = evnefen.CreateServer(address);
+            Assert.True(server.Start());
+            var client = evnefen.CreateClient(address);
+            var log = new MemoryTarget { Name = "late", Layout = "${message}" };
+            LogManager.Configuration.AddRuleForAllLevels(log);
+            LogManager.Configuration = LogManager.Configuration;
+            try
+            {
+                Assert.True(await client.Connect(timeout));
+                Assert.Equal(RequestResult.CouldNotReply, (await client.TryRequest<string, string>("late", "waited", TimeSpan.FromSeconds(1))).Result);
+                // Serializing this large request outlasts its 1 ms timeout, which has passed while the request is still being sent.
+                Assert.Equal(RequestResult.CouldNotSend, (await client.TryRequest<string, string>("late", new string('x', 16 << 20), TimeSpan.FromMilliseconds(1))).Result);
+                replying.SetResult(true);
+                await Task.Delay(1000);
+            }
+            finally
+            {
+                LogManager.Configuration.RemoveTarget(log.Name);
+                client.Disconnect();
+                server.Stop();
+            }
+            Assert.Equal(2, log.Logs.Count(line => line.Contains($"[{address}] A reply to an unknown request id")));
+        }
+
         [Fact]
         public async Task OneWayMessageReachesHandler()
         {
@@ -98,6 +134,30 @@ namespace Tests
                 Assert.True(await client.TrySend("count", 42));
                 Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(timeout)));
                 Assert.Equal(42, await received.Task);
+            }
+            finally
+            {
+                client.Disconnect();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task OneWayMessageWithoutServiceEndsTheSession()
+        {
+            var address = FreeAddress();
+            var connected = new TaskCompletionSource<bool>();
+            var server = evnefen.CreateServer(address, _ => connected.TrySetResult(true));
+            Assert.True(server.Start());
+            var client = evnefen.CreateClient(address);
+            try
+            {
+                Assert.True(await client.Connect(timeout));
+                Assert.Same(connected.Task, await Task.WhenAny(connected.Task, Task.Delay(timeout)));
+                Assert.True(await client.TrySend<int>(null, 42));
+                for (var waited = 0; server.IsConnected("tests") && waited < 100; waited++)
+                    await Task.Delay(100);
+                Assert.False(server.IsConnected("tests"));
             }
             finally
             {
@@ -144,6 +204,56 @@ namespace Tests
                 using (var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = keyName, Flags = CspProviderFlags.UseMachineKeyStore }))
                     key.PersistKeyInCsp = false;
                 Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// The client checks the server's name on addresses other than localhost and 127.0.0.1, so the server
+        /// listens on 127.0.0.2. Its trusted self-signed certificate names a longer host that begins with that
+        /// address, first in its subject, then in its alternative names: the client refuses it both times.
+        /// </summary>
+        [Fact]
+        public async Task HostCheckRefusesALongerNameBeginningWithTheHost()
+        {
+            void InStores(Action<X509Store> change)
+            {
+                foreach (var name in new[] { StoreName.My, StoreName.Root })
+                    using (var store = new X509Store(name, StoreLocation.LocalMachine))
+                    {
+                        store.Open(OpenFlags.ReadWrite);
+                        change(store);
+                    }
+            }
+            foreach (var alternativeNames in new[] { null, new[] { "127.0.0.2.test" } })
+            {
+                var key = new RSACryptoServiceProvider(2048);
+                var builder = new Mono.Security.X509.X509CertificateBuilder(3) { SerialNumber = Guid.NewGuid().ToByteArray(), IssuerName = "CN=127.0.0.2.test", SubjectName = "CN=127.0.0.2.test",
+                    NotBefore = DateTime.UtcNow.AddDays(-1), NotAfter = DateTime.UtcNow.AddDays(1), SubjectPublicKey = key };
+                if (alternativeNames != null)
+                    builder.Extensions.Add(new Mono.Security.X509.Extensions.SubjectAltNameExtension(null, alternativeNames, null, null));
+                var certificate = new X509Certificate2(builder.Sign(key));
+                // Mono finds a stored certificate's key in the machine container named by its hash of the certificate
+                var keyName = BitConverter.ToString(new Mono.Security.X509.X509Certificate(certificate.RawData).Hash).Replace("-", "");
+                var storedKey = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = keyName, Flags = CspProviderFlags.UseMachineKeyStore });
+                storedKey.ImportParameters(key.ExportParameters(true));
+                storedKey.PersistKeyInCsp = true;
+                var address = FreeAddress().Replace("127.0.0.1", "127.0.0.2");
+                var settings = new ConnectionSettings("host", "test", new SecuritySettings(certificate.Thumbprint, StoreName.My, true));
+                var server = evnefen.CreateServer(address, settings: settings);
+                var client = evnefen.CreateClient(address, settings: settings);
+                try
+                {
+                    InStores(store => store.Add(certificate));
+                    Assert.True(server.Start());
+                    Assert.False(await client.Connect(timeout));
+                }
+                finally
+                {
+                    client.Disconnect();
+                    server.Stop();
+                    InStores(store => store.Remove(certificate));
+                    storedKey.PersistKeyInCsp = false;
+                }
             }
         }
 

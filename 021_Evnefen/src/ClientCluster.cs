@@ -99,7 +99,8 @@ namespace Evnefen
             // TryConnect in ConnectionLost.
             Connected();
             // Runs on the thread pool so a slow callback cannot hold up the connection path.
-            Task.Run(() => serverAddressChanged?.Invoke(ServerAddress));
+            var serverAddress = ServerAddress;
+            Task.Run(() => serverAddressChanged?.Invoke(serverAddress));
             return true;
         }
 
@@ -112,7 +113,7 @@ namespace Evnefen
             if (clients.Count > 1)
             {
                 logger.Trace($"Connection to [{ServerAddress}] was lost, trying to connect other clients.");
-                Client.Disconnect(); // Close current client but reconnect client cluster.
+                Client?.Disconnect(); // Close current client but reconnect client cluster.
             }
 
             lock (connectionLock)

@@ -20,6 +20,6 @@ namespace Evnefen
         }
 
         [JsonIgnore]
-        internal bool IsValid => (Type != MessageType.Reply && Type != MessageType.Request) || (Service != null);
+        internal bool IsValid => (Type != MessageType.Message && Type != MessageType.Request) || (Service != null);
     }
 }

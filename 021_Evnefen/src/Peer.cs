@@ -211,7 +211,11 @@ namespace Evnefen
             if (requestTask == null) return Request<TReply>.CouldNotSend;
 
             if (!await GetReply(remotePeer, service, requestTask, timeout).ConfigureAwait(false))
+            {
+                foreach (var pending in requests.Where(r => r.Value.Task == requestTask))
+                    requests.TryRemove(pending.Key, out _);
                 return Request<TReply>.CouldNotReply;
+            }
 
             var reply = requestTask.Result;
             if (!string.IsNullOrEmpty(reply.Error))
@@ -240,7 +244,10 @@ namespace Evnefen
             {
                 var sending = session.TrySend(header, data);
                 if (!await GetReply(remotePeer, service, sending, timeout).ConfigureAwait(false))
+                {
+                    requests.TryRemove(id, out request);
                     return null;
+                }
 
                 if (sending.Result)
                     return request.Task;

@@ -130,7 +130,7 @@ namespace Evnefen
         {
             // The host is escaped so dots match literally. For example, host "api.local" matches
             // subject "CN=api.local, O=Org", case-insensitively.
-            var matcher = new Regex(@"\bCN=" + Regex.Escape(host) + @"\b", RegexOptions.IgnoreCase);
+            var matcher = new Regex(@"\bCN=" + Regex.Escape(host) + @"(,|$)", RegexOptions.IgnoreCase);
             if (!matcher.IsMatch(subjectName))
                 throw new SecurityException($"Invalid [{subjectName}] host/IP in certificate's subject name, expected: [{host}].");
         }
@@ -139,7 +139,7 @@ namespace Evnefen
         {
             // Any label before '=' is accepted, so an entry such as "DNS Name=api.local" matches
             // host "api.local", whatever kind of entry it is.
-            var matcher = new Regex(@"\b[^=]+=" + Regex.Escape(host) + @"\b", RegexOptions.IgnoreCase);
+            var matcher = new Regex(@"\b[^=]+=" + Regex.Escape(host) + @"(,|$)", RegexOptions.IgnoreCase);
             if (!matcher.IsMatch(alternativeName))
                 throw new SecurityException($"Invalid [{alternativeName}] host/IP in certificate's subject alternative name, expected: [{host}].");
         }

@@ -49,8 +49,8 @@ namespace Evnefen
       bytesArray[reply.Length + 5] = this.encryption.Wrap(this.LifeTime.TotalSeconds.ToString((IFormatProvider) CultureInfo.InvariantCulture).Bytes());
       this.messageProcessors[SessionMessage.Ready] = new Action<List<byte[]>>(this.ProcessReady);
       this.TrySendMessage(bytesArray);
-      this.remoteSocketId = numArray;
       this.logInfo = string.Format("peer [{0}], session [{1}]", (object) this.remoteSocketId.String(), (object) numArray.String());
+      this.remoteSocketId = numArray;
     }
 
     private void ProcessReady(List<byte[]> frames)

@@ -44,7 +44,7 @@ namespace Evnefen
             do
             {
                 newSocketId = Guid.NewGuid().ToString().Bytes();
-            } while (!receivers.TryAdd(newSocketId.String(), receiver));
+            } while (receiver != null && !receivers.TryAdd(newSocketId.String(), receiver));
 
             return newSocketId;
         }

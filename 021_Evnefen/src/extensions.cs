@@ -134,10 +134,12 @@ namespace Evnefen
                 return;
             }
 
-            using (ManualResetEvent waitHandle = new ManualResetEvent(false))
+            ManualResetEvent waitHandle = new ManualResetEvent(false);
+            timer.Dispose(waitHandle);
+            // A callback still running signals the handle later, so it is disposed only once signalled.
+            if (waitHandle.WaitOne(timeout))
             {
-                timer.Dispose(waitHandle);
-                waitHandle.WaitOne(timeout);
+                waitHandle.Dispose();
             }
         }
     }
