@@ -11,8 +11,7 @@ namespace FlexiSpoolerService
         {
             ActivityLogging.SetupActivityIdLayout();
 
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(
-                CurrentDomain_UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             return (int) HostFactory.Run(service =>
             {
