@@ -52,7 +52,7 @@ namespace HcpRenderProcess
     /// <summary>
     ///   Map JobLanguage to OutputType for hcprender
     ///   Nt, Ntf, and unknownLanguage are mapped to PNG, as it's impossible to
-    ///   detect the language during `PathologyProcess`, so the widest supported
+    ///   detect the language during `ParserProcess`, so the widest supported
     ///   hcplib format is used.
     /// </summary>
     /// <param name="jobLanguage">language used in HCPLib checking</param>

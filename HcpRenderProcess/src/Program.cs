@@ -7,7 +7,7 @@ using NLog;
 namespace HcpRenderProcess
 {
   /// <summary>
-  ///   Entry point for HpcRenderProcess.
+  ///   Entry point for HcpRenderProcess.
   /// </summary>
   internal class Program
   {
