@@ -181,14 +181,14 @@ namespace Configuration
 		private string ReadLocalConfiguration(string configPath)
 		{
 			int num = 0;
-			while (num++ != 5)
+			while (num++ != maxReadAttemptCount)
 			{
 				try
 				{
 					string text = File.ReadAllText(configPath);
 					if (string.IsNullOrEmpty(text))
 					{
-						logger.Warn($"File with locations is empty. Attempt [{num}/{5}]");
+						logger.Warn($"File with locations is empty. Attempt [{num}/{maxReadAttemptCount}]");
 						Task.Delay(delayBetweenReads).Wait();
 						continue;
 					}
@@ -196,9 +196,9 @@ namespace Configuration
 				}
 				catch (Exception exception)
 				{
-					logger.Error(exception, $"Locations could not be loaded. Attempt [{num}/{5}]");
+					logger.Error(exception, $"Locations could not be loaded. Attempt [{num}/{maxReadAttemptCount}]");
 					Task.Delay(delayBetweenReads).Wait();
-					if (num == 5)
+					if (num == maxReadAttemptCount)
 					{
 						break;
 					}
