@@ -97,13 +97,13 @@ namespace Configuration
 		public void Update(List<NetworkEntry> networkEntries)
 		{
 			DiscoveryMode = DiscoveryMode.DhcpOption9;
-			foreach (Location item in from newLocation in networkEntries.Select(Location.FromNetworkEntry)
+			foreach (Location location in from newLocation in networkEntries.Select(Location.FromNetworkEntry)
 				where !Locations.ContainsKey(newLocation.Id)
 				select newLocation)
 			{
-				logger.Debug($"Adding new location {item.Name} with {item.Addresses.Length} endpoints.");
-				item.Spooling = defaultSpooling;
-				Locations.Add(item.Id, item);
+				logger.Debug($"Adding new location {location.Name} with {location.Addresses.Length} endpoints.");
+				location.Spooling = defaultSpooling;
+				Locations.Add(location.Id, location);
 			}
 			NetworkEntry networkEntry = networkEntries.FirstOrDefault((NetworkEntry l) => l.Attributes.ContainsKey("current"));
 			string locationId = (networkEntry == null) ? null : Location.FromNetworkEntry(networkEntry).Id;
@@ -118,11 +118,11 @@ namespace Configuration
 		public void Load()
 		{
 			InitConfigPaths();
-			string text = ReadLocalConfiguration(locationsPath);
+			string json = ReadLocalConfiguration(locationsPath);
 			LocationConfiguration locationConfiguration;
 			try
 			{
-				locationConfiguration = JsonConvert.DeserializeObject<LocationConfiguration>(text);
+				locationConfiguration = JsonConvert.DeserializeObject<LocationConfiguration>(json);
 				if (locationConfiguration == null)
 				{
 					throw new InvalidOperationException("Locations config deserialized, but does not contain usable configuration.");
@@ -131,12 +131,12 @@ namespace Configuration
 				{
 					try
 					{
-						File.WriteAllText(locationsBackupPath, text);
+						File.WriteAllText(locationsBackupPath, json);
 						logger.Debug("Locations successfully loaded, backup created.");
 					}
-					catch (Exception ex2)
+					catch (Exception backupException)
 					{
-						logger.Warn(ex2, "Locations loaded, but backup config creation failed.");
+						logger.Warn(backupException, "Locations loaded, but backup config creation failed.");
 					}
 				}
 				else
@@ -148,20 +148,20 @@ namespace Configuration
 			{
 				if (backupLocationsOnLoad)
 				{
-					text = ReadLocalConfiguration(locationsBackupPath);
+					json = ReadLocalConfiguration(locationsBackupPath);
 					try
 					{
-						locationConfiguration = JsonConvert.DeserializeObject<LocationConfiguration>(text);
+						locationConfiguration = JsonConvert.DeserializeObject<LocationConfiguration>(json);
 						if (locationConfiguration == null)
 						{
 							throw new InvalidOperationException("Locations config backup deserialized, but does not contain usable configuration.");
 						}
-						File.WriteAllText(locationsPath, text);
+						File.WriteAllText(locationsPath, json);
 						logger.Warn("Locations could not be deserialized, but locations backup successfully loaded and restored.");
 					}
-					catch (Exception exception2)
+					catch (Exception backupLoadException)
 					{
-						logger.Error(exception2, "Locations backup could not be deserialized.");
+						logger.Error(backupLoadException, "Locations backup could not be deserialized.");
 						throw;
 					}
 				}
@@ -180,25 +180,25 @@ namespace Configuration
 
 		private string ReadLocalConfiguration(string configPath)
 		{
-			int num = 0;
-			while (num++ != maxReadAttemptCount)
+			int attempt = 0;
+			while (attempt++ != maxReadAttemptCount)
 			{
 				try
 				{
-					string text = File.ReadAllText(configPath);
-					if (string.IsNullOrEmpty(text))
+					string json = File.ReadAllText(configPath);
+					if (string.IsNullOrEmpty(json))
 					{
-						logger.Warn($"File with locations is empty. Attempt [{num}/{maxReadAttemptCount}]");
+						logger.Warn($"File with locations is empty. Attempt [{attempt}/{maxReadAttemptCount}]");
 						Task.Delay(delayBetweenReads).Wait();
 						continue;
 					}
-					return text;
+					return json;
 				}
 				catch (Exception exception)
 				{
-					logger.Error(exception, $"Locations could not be loaded. Attempt [{num}/{maxReadAttemptCount}]");
+					logger.Error(exception, $"Locations could not be loaded. Attempt [{attempt}/{maxReadAttemptCount}]");
 					Task.Delay(delayBetweenReads).Wait();
-					if (num == maxReadAttemptCount)
+					if (attempt == maxReadAttemptCount)
 					{
 						break;
 					}
@@ -209,21 +209,21 @@ namespace Configuration
 
 		private void InitConfigPaths()
 		{
-			string text = "locations.config";
-			string text2 = "locations.config.bak";
-			if (!File.Exists(text) && !File.Exists(text2))
+			string locationsFile = "locations.config";
+			string locationsBackupFile = "locations.config.bak";
+			if (!File.Exists(locationsFile) && !File.Exists(locationsBackupFile))
 			{
-				text = "../../" + text;
-				text2 = "../../" + text2;
-				if (!File.Exists(text) && !File.Exists(text2))
+				locationsFile = "../../" + locationsFile;
+				locationsBackupFile = "../../" + locationsBackupFile;
+				if (!File.Exists(locationsFile) && !File.Exists(locationsBackupFile))
 				{
-					string text3 = "Config file and its backup does not exist.";
-					logger.Error(text3);
-					throw new FileNotFoundException(text3);
+					string message = "Config file and its backup does not exist.";
+					logger.Error(message);
+					throw new FileNotFoundException(message);
 				}
 			}
-			locationsPath = text;
-			locationsBackupPath = text2;
+			locationsPath = locationsFile;
+			locationsBackupPath = locationsBackupFile;
 		}
 
 		public void Save()
