@@ -114,8 +114,8 @@ namespace Configuration.Attributes
 			Array values = Enum.GetValues(enumType);
 			foreach (object item in values)
 			{
-				EnumMemberAttribute[] array = (EnumMemberAttribute[])enumType.GetField(item.ToString()).GetCustomAttributes(typeof(EnumMemberAttribute), inherit: true);
-				EnumMemberAttribute enumMemberAttribute = array.FirstOrDefault();
+				EnumMemberAttribute[] enumMemberAttributes = (EnumMemberAttribute[])enumType.GetField(item.ToString()).GetCustomAttributes(typeof(EnumMemberAttribute), inherit: true);
+				EnumMemberAttribute enumMemberAttribute = enumMemberAttributes.FirstOrDefault();
 				if (enumMemberAttribute != null && string.Equals(enumMemberAttribute.Value, value, StringComparison.OrdinalIgnoreCase))
 				{
 					return item;
@@ -128,19 +128,19 @@ namespace Configuration.Attributes
 		{
 			if (Key.IndexOf("minutes", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
-				if (!double.TryParse(configurationValue, out var result))
+				if (!double.TryParse(configurationValue, out var minutes))
 				{
 					throw new ArgumentException("Unable to convert [" + configurationValue + "] of property [" + Key + "] to double.");
 				}
-				return TimeSpan.FromMinutes(result);
+				return TimeSpan.FromMinutes(minutes);
 			}
 			if (Key.IndexOf("seconds", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
-				if (!double.TryParse(configurationValue, out var result2))
+				if (!double.TryParse(configurationValue, out var seconds))
 				{
 					throw new ArgumentException("Unable to convert [" + configurationValue + "] of property [" + Key + "] to double.");
 				}
-				return TimeSpan.FromSeconds(result2);
+				return TimeSpan.FromSeconds(seconds);
 			}
 			if (Key.IndexOf("cron", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
