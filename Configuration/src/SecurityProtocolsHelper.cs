@@ -28,17 +28,17 @@ namespace Configuration
 				logger.Debug($"Security protocols parsed as [{result}].");
 				return result;
 			}
-			var enumerable = from s in value.Split(new char[1] { ',' })
+			var knownProtocols = from s in value.Split(new char[1] { ',' })
 				select s.Trim().ToLowerInvariant() into s
 				where Enum.GetNames(typeof(SecurityProtocolType)).Select((string e) => e.ToLowerInvariant()).Contains(s)
 				select new { s = s };
-			if (!enumerable.Any())
+			if (!knownProtocols.Any())
 			{
 				result = SecurityProtocolType.Tls12;
 				logger.Warn($"Security protocols value [{value}] not match any of security protocols, using [{result}].");
 				return result;
 			}
-			foreach (var item in enumerable)
+			foreach (var item in knownProtocols)
 			{
 				result |= (SecurityProtocolType)Enum.Parse(typeof(SecurityProtocolType), item.s, true);
 			}
