@@ -207,9 +207,9 @@ namespace Configuration
 
         private void ApplyHttpsSecurity()
         {
-            if (Configuration.ContainsKey("fspHttpsSecurityProtocols"))
+            if (Configuration.ContainsKey(SecurityProtocolsHelper.HttpsSecurityProtocolsKeyName))
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolsHelper.Parse(Configuration["fspHttpsSecurityProtocols"]);
+                ServicePointManager.SecurityProtocol = SecurityProtocolsHelper.Parse(Configuration[SecurityProtocolsHelper.HttpsSecurityProtocolsKeyName]);
             }
         }
 
