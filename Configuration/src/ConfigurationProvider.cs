@@ -81,10 +81,10 @@ namespace Configuration
             if (offline)
             {
                 logger.Info("Using persisted configuration: cannot download actual values from controller.");
-                var localConfiguration = configurationPersistence.LoadPersistedConfiguration();
-                if (localConfiguration != null)
+                var persistedConfiguration = configurationPersistence.LoadPersistedConfiguration();
+                if (persistedConfiguration != null)
                 {
-                    RemoteConfiguration = localConfiguration;
+                    RemoteConfiguration = persistedConfiguration;
                     ApplyRemoteConfiguration();
                 }
             }
@@ -146,9 +146,7 @@ namespace Configuration
         {
             logger.Info("Requesting remote spooler configuration for the first time.");
 
-            var remoteConfiguration = await remoteConfigurationProvider.GetConfiguration().ConfigureAwait(false);
-
-            RemoteConfiguration = remoteConfiguration;
+            RemoteConfiguration = await remoteConfigurationProvider.GetConfiguration().ConfigureAwait(false);
 
             if (RemoteConfiguration == null)
             {
