@@ -11,9 +11,9 @@ namespace Configuration
             return Encoding.UTF8.GetBytes(json);
         }
 
-        public static TData Deserialize<TData>(byte[] serializedMetaData)
+        public static TData Deserialize<TData>(byte[] serializedData)
         {
-            var json = Encoding.UTF8.GetString(serializedMetaData);
+            var json = Encoding.UTF8.GetString(serializedData);
             return JsonConvert.DeserializeObject<TData>(json);
         }
     }
