@@ -1,0 +1,8 @@
+using System;
+
+namespace Ipp.Core.Printers.Attributes {
+    public class UriAuthenticationSupported {
+
+        public readonly String Basic = "Basic";
+    }
+}
