@@ -19,13 +19,11 @@ namespace Ipp.Core.Helpers {
                 throw new ArgumentNullException("attributeName");
             }
 
-            var result = new IppCollection {
+            return new IppCollection {
                 Attributes = new List<IppAttribute>() {
                     new IppAttribute(ippTag, attributeName, values)
                 }
             };
-
-            return result;
         }
 
         public static IppCollection CreateIppCollection(String collectionName, IList<IppCollection> innerCollections) {
@@ -60,12 +58,10 @@ namespace Ipp.Core.Helpers {
 
             // A collection initializer on IppCollections calls Add on the list the new object
             // already owns, so that list must exist before this runs.
-            var result = new IppCollection {
+            return new IppCollection {
                 Name = collectionName,
                 IppCollections = { collection }
             };
-
-            return result;
         }
 
         /// <summary>
@@ -77,8 +73,7 @@ namespace Ipp.Core.Helpers {
             }
             byte[] fromAsBytes = EndianParser.ConvertInt32ToBigEndian(from);
             byte[] toAsBytes = EndianParser.ConvertInt32ToBigEndian(to);
-            byte[] result = fromAsBytes.Concat(toAsBytes).ToArray();
-            return result;
+            return fromAsBytes.Concat(toAsBytes).ToArray();
         }
 
         public static Jobs.Range ConvertRangeFromByte(byte[] range) {
@@ -91,8 +86,7 @@ namespace Ipp.Core.Helpers {
 
             // Both ends are always set here, so this Range never has a null end; this path does
             // not check that from is at most to.
-            var result = new Jobs.Range(from, to);
-            return result;
+            return new Jobs.Range(from, to);
         }
 
         public static byte[][] ConvertToByte(IList<String> values) {
@@ -102,8 +96,7 @@ namespace Ipp.Core.Helpers {
   
             // Each string becomes its UTF-8 bytes with no terminator or length prefix; a null
             // element throws from Encoding.UTF8.GetBytes.
-            var result = values.Select(v => Encoding.UTF8.GetBytes(v)).ToArray();
-            return result;
+            return values.Select(v => Encoding.UTF8.GetBytes(v)).ToArray();
         }
 
         public static byte[][] ConvertToByte(IEnumerable<String> values) {
@@ -111,8 +104,7 @@ namespace Ipp.Core.Helpers {
                 throw new ArgumentNullException("values");
             }
 
-            var result = values.Select(v => Encoding.UTF8.GetBytes(v)).ToArray();
-            return result;
+            return values.Select(v => Encoding.UTF8.GetBytes(v)).ToArray();
         }
         public static byte[][] ConvertToByte(IEnumerable<int> values) {
             // Builds the sequence into a list once, which makes overload resolution pick the
@@ -125,8 +117,7 @@ namespace Ipp.Core.Helpers {
                 throw new ArgumentNullException("values");
             }
 
-            var result = values.Select(EndianParser.ConvertInt32ToBigEndian).ToArray();
-            return result;
+            return values.Select(EndianParser.ConvertInt32ToBigEndian).ToArray();
         }
 
         public static byte[][] ConvertToByte(IEnumerable<Int16> values) {
@@ -134,8 +125,7 @@ namespace Ipp.Core.Helpers {
                 throw new ArgumentNullException("values");
             }
 
-            var result = values.Select(EndianParser.ConvertShort16ToBigEndian).ToArray();
-            return result;
+            return values.Select(EndianParser.ConvertShort16ToBigEndian).ToArray();
         }
 
         public static byte[][] ConvertToByte(IList<byte[]> values) {
@@ -144,8 +134,7 @@ namespace Ipp.Core.Helpers {
             }
             // Copies only the outer array; the inner byte arrays are the same objects as in
             // values.
-            var result = values.ToArray();
-            return result;
+            return values.ToArray();
         }
 
         public static byte[][] ConvertToByte(params String[] values) {
@@ -161,8 +150,7 @@ namespace Ipp.Core.Helpers {
         public static byte[][] ConvertToByte(params Int32[] values) {
             // This overload has no null check, so a null array throws from Select; a single Int32
             // yields one four-byte array.
-            var result = values.Select(x => EndianParser.ConvertInt32ToBigEndian(x)).ToArray();
-            return result;
+            return values.Select(x => EndianParser.ConvertInt32ToBigEndian(x)).ToArray();
         }
 
         /// <summary>
