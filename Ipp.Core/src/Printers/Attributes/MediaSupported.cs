@@ -183,9 +183,9 @@ namespace Ipp.Core.Printers.Attributes
                     out var mediaSizeYMin, out var mediaSizeYMax);
 
                 var mediaSizeSupportedCollection = new IppCollection { Name = "media-size-supported" };
-                mediaSizeSupportedCollection.Attributes.Add(new IppAttribute(IppTag.Range, "x-dimension", Utility
+                mediaSizeSupportedCollection.Attributes.Add(new IppAttribute(IppTag.RangeOfInteger, "x-dimension", Utility
                     .ConvertRangeToByte(mediaSizeXMin, mediaSizeXMax)));
-                mediaSizeSupportedCollection.Attributes.Add(new IppAttribute(IppTag.Range, "y-dimension", Utility
+                mediaSizeSupportedCollection.Attributes.Add(new IppAttribute(IppTag.RangeOfInteger, "y-dimension", Utility
                     .ConvertRangeToByte(mediaSizeYMin, mediaSizeYMax)));
                 mediaSizeSupported.Add(mediaSizeSupportedCollection);
 
