@@ -42,27 +42,27 @@ namespace Ipp.Converter
 
         private static async Task ParseHeader(Stream stream, IppMessage message, bool isServerResponse)
         {
-            byte[] b = new byte[8];
+            byte[] header = new byte[8];
             int read = 0, count;
-            while (read < 8 && (count = await stream.ReadAsync(b, read, 8 - read).ConfigureAwait(false)) > 0)
+            while (read < 8 && (count = await stream.ReadAsync(header, read, 8 - read).ConfigureAwait(false)) > 0)
             {
                 read += count;
             }
 
             CheckMessageHeaderLength(read);
 
-            message.VersionMajor = b[0];
-            message.VersionMinor = b[1];
+            message.VersionMajor = header[0];
+            message.VersionMinor = header[1];
             if (isServerResponse)
             {
-                message.StatusCode = ParseStatusCode(b);
+                message.StatusCode = ParseStatusCode(header);
             }
             else
             {
-                message.OperationId = ParseOperationId(b);
+                message.OperationId = ParseOperationId(header);
             }
 
-            message.RequestId = ParseRequestId(b);
+            message.RequestId = ParseRequestId(header);
         }
 
         private async Task ParseAllAttributeGroups(Stream stream, IppMessage message)
@@ -133,9 +133,9 @@ namespace Ipp.Converter
             return Enum.IsDefined(typeof(StatusCode), codeValue) ? (StatusCode)codeValue : StatusCode.UnknownError;
         }
 
-        private static int ParseRequestId(byte[] b)
+        private static int ParseRequestId(byte[] header)
         {
-            int result = b.ParseInt32BigEndian(4);
+            int result = header.ParseInt32BigEndian(4);
             if (result < 0)
             {
                 throw new IppConverterException("Request id cannot be less than 0", IppMessageErrorType.BadRequestId);
