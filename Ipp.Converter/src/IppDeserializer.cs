@@ -81,7 +81,7 @@ namespace Ipp.Converter
             {
                 if (IsAttributeGroup(tag))
                 {
-                    if (tag != IppTag.PrinterAttributesFromFaultTolerantSmtpServer)
+                    if (tag != IppTag.Undefined)
                     {
                         this.AttributeGroupsParsed.Add(tag);
                         CreateListForCorrectGroup(message, tag);
@@ -157,7 +157,7 @@ namespace Ipp.Converter
                 tag == IppTag.End ||
                 tag == IppTag.Printer ||
                 tag == IppTag.Unsupported ||
-                tag == IppTag.PrinterAttributesFromFaultTolerantSmtpServer;
+                tag == IppTag.Undefined;
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace Ipp.Converter
             IppAttribute previousAttribute = null;
             string lastCollectionName = string.Empty;
 
-            while (!IsAttributeGroup(nextTag) || nextTag == IppTag.PrinterAttributesFromFaultTolerantSmtpServer)
+            while (!IsAttributeGroup(nextTag) || nextTag == IppTag.Undefined)
             {
                 IppAttribute attribute = await ParseAttribute(stream, nextTag).ConfigureAwait(false);
 
@@ -224,7 +224,7 @@ namespace Ipp.Converter
 
             if (!Enum.IsDefined(typeof(IppTag), (byte)nextTag))
             {
-                return IppTag.PrinterAttributesFromFaultTolerantSmtpServer;
+                return IppTag.Undefined;
             }
 
             return (IppTag)(byte)nextTag;
