@@ -157,8 +157,7 @@ namespace Ipp.Converter
             {
                 if (!this.IppGroupLists.ContainsKey(IppTag.Subscription))
                 {
-                    ICollection<IppGroup> groups = new List<IppGroup>();
-                    return groups;
+                    return new List<IppGroup>();
                 }
 
                 return this.IppGroupLists[IppTag.Subscription];
@@ -180,8 +179,7 @@ namespace Ipp.Converter
             {
                 if (!this.IppGroupLists.ContainsKey(IppTag.EventNotification))
                 {
-                    ICollection<IppGroup> groups = new List<IppGroup>();
-                    return groups;
+                    return new List<IppGroup>();
                 }
 
                 return this.IppGroupLists[IppTag.EventNotification];
@@ -203,8 +201,7 @@ namespace Ipp.Converter
             {
                 if (!this.IppGroupLists.ContainsKey(IppTag.Job))
                 {
-                    ICollection<IppGroup> groups = new List<IppGroup>();
-                    return groups;
+                    return new List<IppGroup>();
                 }
 
                 return this.IppGroupLists[IppTag.Job];
