@@ -180,7 +180,7 @@ namespace HttpServer
                 binding.Delete(ipEndPoint);
             }
 
-            var storeName = (StoreName)(this.securityConfiguration.CertificateSource == CertificateSource.WindowsCertificationStore ? this.securityConfiguration.CertificateStore : StoreName.My);
+            var storeName = this.securityConfiguration.CertificateSource == CertificateSource.WindowsCertificationStore ? this.securityConfiguration.CertificateStore : StoreName.My;
             binding.Bind(new SslCertBinding.Net.CertificateBinding(thumbprint, storeName, ipEndPoint, appId));
         }
 
