@@ -81,19 +81,19 @@ namespace HttpServer.Certificates
         {
             var store = new X509Store(storeName, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            var certCollection = store.Certificates.Find(X509FindType.FindByThumbprint, this.configuration.CertificateId, false);
-            var certCollection2 = store.Certificates.Find(X509FindType.FindBySubjectName, this.configuration.CertificateId, false);
+            var certificatesByThumbprint = store.Certificates.Find(X509FindType.FindByThumbprint, this.configuration.CertificateId, false);
+            var certificatesBySubjectName = store.Certificates.Find(X509FindType.FindBySubjectName, this.configuration.CertificateId, false);
             store.Close();
 
-            if (certCollection.Count > 0)
+            if (certificatesByThumbprint.Count > 0)
             {
-                thumbprint = certCollection[0].Thumbprint;
+                thumbprint = certificatesByThumbprint[0].Thumbprint;
                 return true;
             }
 
-            if (certCollection2.Count > 0)
+            if (certificatesBySubjectName.Count > 0)
             {
-                thumbprint = certCollection2[0].Thumbprint;
+                thumbprint = certificatesBySubjectName[0].Thumbprint;
                 return true;
             }
 
