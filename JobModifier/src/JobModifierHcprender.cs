@@ -54,7 +54,7 @@ namespace JobModifier
 			Dispose(false);
 		}
 
-		public override async Task Modify(PrintRequest request, Stream c, Func<byte[], Task> writeOutput)
+		public override async Task Modify(PrintRequest request, Stream jobData, Func<byte[], Task> writeOutput)
 		{
 			this.jobId = request.PrintJob.JobGuid;
 			var assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "";
@@ -83,7 +83,7 @@ namespace JobModifier
 			using (var jobOutStream = File.Open(tempStoreJobOutPath, FileMode.Open))
 			{
 				// The base modification reads the rendered output file instead of the stream
-				// passed in as c.
+				// passed in as jobData.
 				await base.Modify(request, jobOutStream, writeOutput).ConfigureAwait(false);
 			}
 		}

@@ -29,7 +29,7 @@ namespace JobModifier
             this.jobStore = jobStore;
         }
 
-        public override async Task Modify(PrintRequest request, Stream c, Func<byte[], Task> writeOutput)
+        public override async Task Modify(PrintRequest request, Stream jobData, Func<byte[], Task> writeOutput)
         {
             var jobId = request.PrintJob.JobGuid;
             var currentAssemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)??"";
