@@ -174,7 +174,7 @@ namespace JobModifier
 			{
 				try
 				{
-					await Task.Run((Action)(() => { File.Delete(filePath); })).ConfigureAwait(false);
+					await Task.Run(() => { File.Delete(filePath); }).ConfigureAwait(false);
 				}
 				catch (Exception ex)
 				{

@@ -36,8 +36,7 @@ namespace JobModifier
             // The store path is combined with the parent of the assembly's directory, so job
             // stores sit one level above the executable.
             var jobContainer = Path.Combine(Directory.GetParent(currentAssemblyLocation)!.FullName, jobStore.GetPathToJobStoreContainingJob(jobId));
-            var jobItemPathPrefix = jobContainer;
-            var renderedJobPath = Path.Combine(jobItemPathPrefix, jobId + jobItemSuffixes[typeof(HcpRenderJob)]);
+            var renderedJobPath = Path.Combine(jobContainer, jobId + jobItemSuffixes[typeof(HcpRenderJob)]);
             var programFileName = Path.Combine(currentAssemblyLocation, "HcpRenderProcess.exe");
             try
             {                
