@@ -29,7 +29,7 @@ namespace JobModifier
 
             logger.Info($"Initializing Parser for modification version [{ParserApi.GetParserVersion()}], font path [{ParserApi.FontPath}].");
             parserHandle = ParserApi.ParserInit(ParserApi.FontPath, null, out var parserReturnCode);
-            if (parserReturnCode < ParserReturnCode.Ok)
+            if (parserReturnCode < ParserReturnCode.OK)
                 throw new ApplicationException($"Failed to initialize Parser with error [{parserReturnCode}].");
 
             if (!ParserApi.SetOutputDevice(parserHandle, "none"))
@@ -37,7 +37,7 @@ namespace JobModifier
                 throw new ApplicationException("Failed to set output device.");
             }
 
-            if (!ParserApi.SetParam(parserHandle, ParserParamType.PAR_INT, "render", "0"))
+            if (!ParserApi.SetParam(parserHandle, ParserParamType.PT_INT, "render", "0"))
             {
                 throw new ApplicationException("Failed to turn the rendering off.");
             }
@@ -110,7 +110,7 @@ namespace JobModifier
 
         private void SetParam(string name, string value)
         {
-            if (ParserApi.SetParam(parserHandle, ParserParamType.PAR_STRING, name, value))
+            if (ParserApi.SetParam(parserHandle, ParserParamType.PT_STRING, name, value))
                 return;
 
             throw new ApplicationException(
