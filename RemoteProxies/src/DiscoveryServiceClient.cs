@@ -25,7 +25,7 @@ namespace RemoteProxies
 
         public async Task<List<NetworkEntry>> FindServerAddresses(List<string> discoveryServiceAddresses, int controllerPort, Task<bool> stopDiscovery)
         {
-            var serverAddresses = discoveryServiceAddresses.Select(ip => evnefen.FormatServerAddress(ip, controllerPort, Protocol.Tcp)).ToArray();
+            var serverAddresses = discoveryServiceAddresses.Select(ip => evnefen.FormatServerAddress(ip, controllerPort, Protocol.tcp)).ToArray();
             var connectionSettings = InfereConnectionSettingsWithUniqueLocalPeerName();
             var client = evnefen.CreateClientCluster(serverAddresses, null, true, reconnecting => { logger.Debug("Connection lost while using discovery service."); }, connectionSettings);
 
@@ -39,7 +39,7 @@ namespace RemoteProxies
                     var networkEntriesResponse = client.TryRequest<List<NetworkEntryType>, List<NetworkEntry>>("DiscoveryService.getDiscoveredNetworkEntries", discoveryEntries, TimeSpan.FromSeconds(2));
                     if (await Task.WhenAny(networkEntriesResponse, cancelation).ConfigureAwait(false) == networkEntriesResponse)
                     {
-                        if (networkEntriesResponse.Result.Result == RequestResult.Ok)
+                        if (networkEntriesResponse.Result.Result == RequestResult.Succeeded)
                         {
                             return networkEntriesResponse.Result.Reply;
                         }

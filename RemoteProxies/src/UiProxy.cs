@@ -32,7 +32,7 @@ namespace RemoteProxies
             this.configuration = configuration;
             this.connectedDesktopInterfaces = connectedDesktopInterfaces;
             this.UiHasConnected = new ManualResetEventSlim(false);
-            this.address = evnefen.FormatServerAddress(ipAddress, configuration.DesktopInterfacePort, Protocol.Tcp);
+            this.address = evnefen.FormatServerAddress(ipAddress, configuration.DesktopInterfacePort, Protocol.tcp);
             this.server = evnefen.CreateServer(this.address, this.UiConnected, this.UiDisconnected);
         }
 
@@ -95,7 +95,7 @@ namespace RemoteProxies
             logger.Debug("Getting user credentials from authentication dialog.");
             var response = await this.TryRequestWithActivity<AuthenticationType, string>(username, "UiService.GetAuthenticatedUserName", authenticationType, noTimeout: true).ConfigureAwait(false);
 
-            if (response.Result != RequestResult.Success)
+            if (response.Result != RequestResult.Succeeded)
             {
                 return null;
             }
@@ -114,7 +114,7 @@ namespace RemoteProxies
             logger.Debug("Getting http authentication token.");
             var response = await this.TryRequestWithActivity<HttpAuthenticationConfiguration, string>(this.connectedDesktopInterfaces.FirstUsername(), "UiService.GetAuthenticationToken", httpAuthenticationConfiguration, noTimeout: true).ConfigureAwait(false);
 
-            return response.Result != RequestResult.Success ? null : response.Reply;
+            return response.Result != RequestResult.Succeeded ? null : response.Reply;
         }
 
         public async Task<long?> GetBillingCodeId(string username, JobInfo jobInfo)
@@ -122,7 +122,7 @@ namespace RemoteProxies
             logger.Debug("Getting billing code for user [" + jobInfo.SafeQUserName + "] and job [" + jobInfo.Title + "].");
             var response = await this.TryRequestWithActivity<JobInfo, long?>(username, "UiService.GetBillingCodeId", jobInfo, noTimeout: true).ConfigureAwait(false);
 
-            if (response.Result != RequestResult.Success)
+            if (response.Result != RequestResult.Succeeded)
             {
                 throw new ApplicationException("Failed to get billing code from Desktop Interface.");
             }
@@ -195,7 +195,7 @@ namespace RemoteProxies
             logger.Debug("Requesting user to select printer for offline print.");
             var response = await this.TryRequestWithActivity<List<Printer>, Printer>(username, "UiService.GetOfflinePrinter", printers, noTimeout: true).ConfigureAwait(false);
 
-            if (response.Result != RequestResult.Success)
+            if (response.Result != RequestResult.Succeeded)
             {
                 throw new ApplicationException("Failed to obtain user selection of offline printer.");
             }
@@ -219,7 +219,7 @@ namespace RemoteProxies
         {
             var response = await this.TryRequestWithActivity<string, string>(username, "UiService.GetCurrentUserName", template).ConfigureAwait(false);
 
-            if (response.Result != RequestResult.Success)
+            if (response.Result != RequestResult.Succeeded)
             {
                 throw new ApplicationException("Failed to obtain username in required format.");
             }
