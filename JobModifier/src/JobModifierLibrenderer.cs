@@ -29,15 +29,14 @@ namespace JobModifier
             this.jobStore = jobStore;
         }
 
-        public override async Task Modify(PrintRequest request, Stream c, Func<byte[], Task> writeOutput)
+        public override async Task Modify(PrintRequest request, Stream jobData, Func<byte[], Task> writeOutput)
         {
             var jobId = request.PrintJob.JobGuid;
             var currentAssemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)??"";
             // The store path is combined with the parent of the assembly's directory, so job
             // stores sit one level above the executable.
             var jobContainer = Path.Combine(Directory.GetParent(currentAssemblyLocation)!.FullName, jobStore.GetPathToJobStoreContainingJob(jobId));
-            var jobItemPathPrefix = jobContainer;
-            var renderedJobPath = Path.Combine(jobItemPathPrefix, jobId + jobItemSuffixes[typeof(HcpRenderJob)]);
+            var renderedJobPath = Path.Combine(jobContainer, jobId + jobItemSuffixes[typeof(HcpRenderJob)]);
             var programFileName = Path.Combine(currentAssemblyLocation, "HcpRenderProcess.exe");
             try
             {                
