@@ -86,10 +86,10 @@ namespace Evnefen
         private byte[][] KeyExchange(List<byte[]> keyExchangeFrames, HandshakeData clientHandshake, HandshakeData serverHandshake)
         {
             var keyExchange = new KeyExchange();
-            var sharedKey = keyExchangeFrames[1];
-            if (!serverHandshake.PublicKey.VerifyData(sharedKey.Append(clientHandshake.Nonce), "SHA256", keyExchangeFrames[0]))
+            var serverPublicKey = keyExchangeFrames[1];
+            if (!serverHandshake.PublicKey.VerifyData(serverPublicKey.Append(clientHandshake.Nonce), "SHA256", keyExchangeFrames[0]))
                 throw new SecurityException("Invalid session key signature.");
-            EncryptionHandler = new SymmetricEncryptionHandler(keyExchange.SharedSecretKey(sharedKey, (byte)settings.Encryption));
+            EncryptionHandler = new SymmetricEncryptionHandler(keyExchange.SharedSecretKey(serverPublicKey, (byte)settings.Encryption));
 
             var recipientPublicKeySignature = clientHandshake.PrivateKey.SignData(
                 keyExchange.PublicKey.Append(serverHandshake.Nonce), "SHA256");

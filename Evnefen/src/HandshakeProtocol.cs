@@ -45,12 +45,12 @@ namespace Evnefen
                     throw new HandshakeMismatch("No more handshake messages were expected.");
                 HandshakeStage handshakeStage = this.handshakeStages[this.currentHandshakeStage];
                 if (!message.IsEqual(handshakeStage.ExpectedMessage))
-                    throw new HandshakeMismatch(string.Format("Received [{0}] message, [{1}] was expected.", (object) message.FrameString(), (object) handshakeStage.ExpectedMessage.String()));
-                byte[][] bytesArray = handshakeStage.GetReply(frames);
+                    throw new HandshakeMismatch(string.Format("Received [{0}] message, [{1}] was expected.", message.FrameString(), handshakeStage.ExpectedMessage.String()));
+                byte[][] reply = handshakeStage.GetReply(frames);
                 ++this.currentHandshakeStage;
                 if (this.currentHandshakeStage >= this.handshakeStages.Count)
                     this.HandshakeDone = true;
-                return bytesArray;
+                return reply;
             }
         }
     }
