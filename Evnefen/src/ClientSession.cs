@@ -25,12 +25,12 @@ namespace Evnefen
           : base(settings, receive, sessionEnding)
         {
             this.remotePeer = serverAddress;
-            this.logInfo = string.Format("peer [{0}]", (object) this.remotePeer);
+            this.logInfo = string.Format("peer [{0}]", this.remotePeer);
             this.socketFactory = socketFactory;
-            this.messageProcessors[SessionMessage.Welcome] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Welcome), frames));
-            this.messageProcessors[SessionMessage.Challenge] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Challenge), frames));
-            this.messageProcessors[SessionMessage.Success] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Success), frames));
-            this.socket = socketFactory.CreateClientSocket(this.remotePeer, (IReceiver) this, null);
+            this.messageProcessors[SessionMessage.Welcome] = frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Welcome), frames);
+            this.messageProcessors[SessionMessage.Challenge] = frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Challenge), frames);
+            this.messageProcessors[SessionMessage.Success] = frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Success), frames);
+            this.socket = socketFactory.CreateClientSocket(this.remotePeer, this, null);
             this.protocol = new ClientHandshakeProtocol(settings.Security, serverAddress);
             this.TrySendMessage(this.protocol.InitialMessage);
             this.HeartbeatTimeout = heartbeatTimeout;
@@ -46,20 +46,20 @@ namespace Evnefen
         private void ApplySessionSettings(List<byte[]> settingsFrames)
         {
             Dictionary<string, byte[]> dictionary = settingsFrames.KeyValuePairs();
-            byte[] withSessionId = this.encryption.Unwrap(dictionary[ClientSession.sessionIdKey]);
+            byte[] sessionId = this.encryption.Unwrap(dictionary[ClientSession.sessionIdKey]);
             this.remoteSocketId = this.encryption.Unwrap(dictionary[ClientSession.serverIdentityKey]);
             this.LifeTime = TimeSpan.FromSeconds(double.Parse(this.encryption.Unwrap(dictionary[ClientSession.sessionLifeTimeKey]).String(), CultureInfo.InvariantCulture));
             this.RemotePeerName = this.remoteSocketId.String();
-            IThreadSafeSocket threadSafeSocket = this.socket;
-            this.socket = this.socketFactory.CreateClientSocket(this.remotePeer, (IReceiver) this, withSessionId);
-            this.socketFactory.Release(threadSafeSocket);
-            this.logInfo = string.Format("peer [{0}({1})], session [{2}]", (object) this.remotePeer, (object) this.RemotePeerName, (object) withSessionId.String());
-            Session.logger.Trace(string.Format("[{0}] Session established with lifeTime [{1}].", (object) this.logInfo, (object) this.LifeTime));
+            IThreadSafeSocket handshakeSocket = this.socket;
+            this.socket = this.socketFactory.CreateClientSocket(this.remotePeer, this, sessionId);
+            this.socketFactory.Release(handshakeSocket);
+            this.logInfo = string.Format("peer [{0}({1})], session [{2}]", this.remotePeer, this.RemotePeerName, sessionId.String());
+            Session.logger.Trace(string.Format("[{0}] Session established with lifeTime [{1}].", this.logInfo, this.LifeTime));
         }
 
         private async void ExchangeReadyMessages()
         {
-            this.messageProcessors[SessionMessage.Ready] = new Action<List<byte[]>>(this.ProcessReady);
+            this.messageProcessors[SessionMessage.Ready] = this.ProcessReady;
             byte[][] readyMessage = new byte[7][]
             {
         SessionMessages.Bytes(SessionMessage.Ready),
@@ -68,7 +68,7 @@ namespace Evnefen
         "clientType".Bytes(),
         this.settings.LocalPeerType.Bytes(),
         ClientSession.pingIntervalKey.Bytes(),
-        this.pingInterval.TotalSeconds.ToString((IFormatProvider) CultureInfo.InvariantCulture).Bytes()
+        this.pingInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture).Bytes()
             };
             do
             {
@@ -88,29 +88,23 @@ namespace Evnefen
                 this.messageProcessors.Remove(SessionMessage.Success);
                 this.ping = new Timer(_ =>
                 {
-                    byte[][] frames1 = new byte[2][];
-                    frames1[0] = SessionMessages.Bytes(SessionMessage.Ping);
-                    int index = 1;
-                    uint num = this.pingNumber;
-                    this.pingNumber = num + 1U;
-                    string value = num.ToString();
-                    frames1[index] = value.Bytes();
-                    this.TrySendMessage(frames1);
-                }, (object) null, this.pingInterval, this.pingInterval);
+                    byte[][] pingFrames = new byte[2][];
+                    pingFrames[0] = SessionMessages.Bytes(SessionMessage.Ping);
+                    pingFrames[1] = this.pingNumber++.ToString().Bytes();
+                    this.TrySendMessage(pingFrames);
+                }, null, this.pingInterval, this.pingInterval);
                 this.SetReady();
             }
         }
 
         protected override void Dispose(string message, bool isError = false)
         {
-            Timer ping = this.ping;
-            if (ping != null)
-                ping.Dispose();
-            this.ping = (Timer) null;
+            this.ping?.Dispose();
+            this.ping = null;
             base.Dispose(message, isError);
             if (this.socket != null)
                 this.socketFactory.Release(this.socket);
-            this.socket = (IThreadSafeSocket) null;
+            this.socket = null;
         }
     }
 }
