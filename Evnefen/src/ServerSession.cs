@@ -23,42 +23,40 @@ namespace Evnefen
       : base(settings, receive, sessionEnding)
     {
       this.remoteSocketId = remoteSocketId;
-      this.logInfo = string.Format("peer [{0}]", (object) this.remoteSocketId.String());
+      this.logInfo = string.Format("peer [{0}]", this.remoteSocketId.String());
       this.socket = socket;
-      this.protocol = (HandshakeProtocol) new ServerHandshakeProtocol(settings.Security);
-      if (lifeTime.TotalMilliseconds < 4294967295.0)
-        this.lifeTimeEnded = new Timer((_ => this.Quit("Session lifetime has ended.", false)), (object) null, lifeTime, Timeout.InfiniteTimeSpan);
-      this.messageProcessors[SessionMessage.Hello] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Hello), frames));
-      this.messageProcessors[SessionMessage.Handshake] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Handshake), frames));
-      this.messageProcessors[SessionMessage.Response] = (Action<List<byte[]>>) (frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Response), frames));
+      this.protocol = new ServerHandshakeProtocol(settings.Security);
+      if (lifeTime.TotalMilliseconds < uint.MaxValue)
+        this.lifeTimeEnded = new Timer(_ => this.Quit("Session lifetime has ended.", false), null, lifeTime, Timeout.InfiniteTimeSpan);
+      this.messageProcessors[SessionMessage.Hello] = frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Hello), frames);
+      this.messageProcessors[SessionMessage.Handshake] = frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Handshake), frames);
+      this.messageProcessors[SessionMessage.Response] = frames => this.ProcessHandshake(SessionMessages.Bytes(SessionMessage.Response), frames);
       this.sessionStarting = sessionStarting;
       this.LifeTime = lifeTime;
-      this.handshakeLifeTimeEnded = new Timer((_ => this.Quit(string.Format("Session could not be established within {0} seconds, dropping session.", (object) settings.ConnectionAttemptTimeout.TotalSeconds), false)), (object) null, settings.ConnectionAttemptTimeout, Timeout.InfiniteTimeSpan);
+      this.handshakeLifeTimeEnded = new Timer(_ => this.Quit(string.Format("Session could not be established within {0} seconds, dropping session.", settings.ConnectionAttemptTimeout.TotalSeconds), false), null, settings.ConnectionAttemptTimeout, Timeout.InfiniteTimeSpan);
     }
 
     protected override void Establish(List<byte[]> handshake, byte[][] reply)
     {
-      byte[] numArray = this.socket.SwitchReceiverSocketId(this.remoteSocketId);
-      byte[][] bytesArray = new byte[reply.Length + 6][];
-      reply.CopyTo((Array) bytesArray, 0);
-      bytesArray[reply.Length + 0] = ClientSession.sessionIdKey.Bytes();
-      bytesArray[reply.Length + 2] = ClientSession.serverIdentityKey.Bytes();
-      bytesArray[reply.Length + 4] = ClientSession.sessionLifeTimeKey.Bytes();
-      bytesArray[reply.Length + 1] = this.encryption.Wrap(numArray);
-      bytesArray[reply.Length + 3] = this.encryption.Wrap(this.settings.LocalPeerName);
-      bytesArray[reply.Length + 5] = this.encryption.Wrap(this.LifeTime.TotalSeconds.ToString((IFormatProvider) CultureInfo.InvariantCulture).Bytes());
-      this.messageProcessors[SessionMessage.Ready] = new Action<List<byte[]>>(this.ProcessReady);
-      this.TrySendMessage(bytesArray);
-      this.logInfo = string.Format("peer [{0}], session [{1}]", (object) this.remoteSocketId.String(), (object) numArray.String());
-      this.remoteSocketId = numArray;
+      byte[] sessionId = this.socket.SwitchReceiverSocketId(this.remoteSocketId);
+      byte[][] settingsReply = new byte[reply.Length + 6][];
+      reply.CopyTo(settingsReply, 0);
+      settingsReply[reply.Length + 0] = ClientSession.sessionIdKey.Bytes();
+      settingsReply[reply.Length + 2] = ClientSession.serverIdentityKey.Bytes();
+      settingsReply[reply.Length + 4] = ClientSession.sessionLifeTimeKey.Bytes();
+      settingsReply[reply.Length + 1] = this.encryption.Wrap(sessionId);
+      settingsReply[reply.Length + 3] = this.encryption.Wrap(this.settings.LocalPeerName);
+      settingsReply[reply.Length + 5] = this.encryption.Wrap(this.LifeTime.TotalSeconds.ToString(CultureInfo.InvariantCulture).Bytes());
+      this.messageProcessors[SessionMessage.Ready] = this.ProcessReady;
+      this.TrySendMessage(settingsReply);
+      this.logInfo = string.Format("peer [{0}], session [{1}]", this.remoteSocketId.String(), sessionId.String());
+      this.remoteSocketId = sessionId;
     }
 
     private void ProcessReady(List<byte[]> frames)
     {
-      Timer timer1 = this.handshakeLifeTimeEnded;
-      if (timer1 != null)
-        timer1.Dispose();
-      this.handshakeLifeTimeEnded = (Timer) null;
+      this.handshakeLifeTimeEnded?.Dispose();
+      this.handshakeLifeTimeEnded = null;
       lock (this.IsReady)
       {
         if (!this.IsReady.IsCompleted)
@@ -78,18 +76,15 @@ namespace Evnefen
           this.messageProcessors.Remove(SessionMessage.Hello);
           this.messageProcessors.Remove(SessionMessage.Handshake);
           this.messageProcessors.Remove(SessionMessage.Response);
-          Task<bool> task = this.TrySendMessage(new byte[][]
+          Task<bool> sendingReady = this.TrySendMessage(new byte[][]
           {
             SessionMessages.Bytes(SessionMessage.Ready)
           });
-          Session.logger.Debug(string.Format("[{0}] Successfully established a server session with a type [{1}] client. HeartbeatTimeout set to [{2}] seconds based on client's ping interval.", (object) this.logInfo, (object) this.RemotePeerType, (object) this.HeartbeatTimeout.TotalSeconds));
+          Session.logger.Debug(string.Format("[{0}] Successfully established a server session with a type [{1}] client. HeartbeatTimeout set to [{2}] seconds based on client's ping interval.", this.logInfo, this.RemotePeerType, this.HeartbeatTimeout.TotalSeconds));
           this.SetReady();
-          task.ContinueWith(_ =>
+          sendingReady.ContinueWith(_ =>
           {
-            Action<string, ISession> action = this.sessionStarting;
-            if (action == null)
-              return;
-            action(this.remotePeer, (ISession) this);
+            this.sessionStarting?.Invoke(this.remotePeer, this);
           });
         }
         else
@@ -102,14 +97,10 @@ namespace Evnefen
 
     protected override void Dispose(string message, bool isError = false)
     {
-      Timer timer1 = this.handshakeLifeTimeEnded;
-      if (timer1 != null)
-        timer1.Dispose();
-      this.handshakeLifeTimeEnded = (Timer) null;
-      Timer timer2 = this.lifeTimeEnded;
-      if (timer2 != null)
-        timer2.Dispose();
-      this.lifeTimeEnded = (Timer) null;
+      this.handshakeLifeTimeEnded?.Dispose();
+      this.handshakeLifeTimeEnded = null;
+      this.lifeTimeEnded?.Dispose();
+      this.lifeTimeEnded = null;
       base.Dispose(message, isError);
     }
   }
