@@ -110,15 +110,15 @@ namespace Evnefen
                 Error(remotePeer, $"Failed to process incoming message, no handler found for address [{header.Service}].", header.Id);
                 return;
             }
-            var replyAddressData = payload.Pop();
+            var messageBytes = payload.Pop();
             object message;
             try
             {
-                message = container.Serializer.Deserialize(replyAddressData, handler.DataType);
+                message = container.Serializer.Deserialize(messageBytes, handler.DataType);
             }
             catch (Exception exception)
             {
-                Error(remotePeer, $"Failed to process incoming message, could not deserialize payload [{replyAddressData.String()}] into [{handler.DataType}] datatype required by handler for address [{header.Service}].", header.Id, exception);
+                Error(remotePeer, $"Failed to process incoming message, could not deserialize payload [{messageBytes.String()}] into [{handler.DataType}] datatype required by handler for address [{header.Service}].", header.Id, exception);
                 return;
             }
 
