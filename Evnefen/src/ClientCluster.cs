@@ -54,7 +54,7 @@ namespace Evnefen
                 serverAddresses = serverAddresses.OrderBy(_ => random.Next());
             }
             var addresses = serverAddresses.ToArray();
-            clients = addresses.Select(address => new Client(container, address, Settings, new ConnectionLost(ConnectionLost), default, addresses.Length == 1)).ToList();
+            clients = addresses.Select(address => new Client(container, address, Settings, ConnectionLost, default, addresses.Length == 1)).ToList();
             this.address = string.Join(",", addresses);
         }
 
@@ -136,7 +136,7 @@ namespace Evnefen
             // Members whose address survives are reused, so their connection is kept; only new
             // addresses get a new Client. The query is lazy and runs in the ToList below before
             // the clients field is replaced, so FirstOrDefault searches the old list.
-            IEnumerable<Client> newClients = addresses.Select(a => clients.FirstOrDefault(c => c.ServerAddress == a) ?? new Client(container, a, Settings, new ConnectionLost(ConnectionLost), default, addresses.Length == 1));
+            IEnumerable<Client> newClients = addresses.Select(a => clients.FirstOrDefault(c => c.ServerAddress == a) ?? new Client(container, a, Settings, ConnectionLost, default, addresses.Length == 1));
             if (randomizeServers)
             {
                 var random = new Random();
