@@ -40,28 +40,23 @@ internal class Program
     private static void StopSpooler(ServiceController fspService)
     {
         fspService.Stop();
-        int statusChecks = 0;
-        while (fspService.Status != ServiceControllerStatus.Stopped)
-        {
-            if (++statusChecks > maxStatusChecks)
-            {
-                throw new System.TimeoutException($"FlexiSpooler service did not reach status {ServiceControllerStatus.Stopped}, its status is {fspService.Status}.");
-            }
-            Thread.Sleep(delayForStatusCheck);
-            fspService.Refresh();
-            logger.Debug($"FlexiSpooler service status = {fspService.Status}");
-        }
+        WaitForStatus(fspService, ServiceControllerStatus.Stopped);
     }
 
     private static void StartSpooler(ServiceController fspService)
     {
         fspService.Start();
+        WaitForStatus(fspService, ServiceControllerStatus.Running);
+    }
+
+    private static void WaitForStatus(ServiceController fspService, ServiceControllerStatus status)
+    {
         int statusChecks = 0;
-        while (fspService.Status != ServiceControllerStatus.Running)
+        while (fspService.Status != status)
         {
             if (++statusChecks > maxStatusChecks)
             {
-                throw new System.TimeoutException($"FlexiSpooler service did not reach status {ServiceControllerStatus.Running}, its status is {fspService.Status}.");
+                throw new System.TimeoutException($"FlexiSpooler service did not reach status {status}, its status is {fspService.Status}.");
             }
             Thread.Sleep(delayForStatusCheck);
             fspService.Refresh();
